@@ -88,7 +88,7 @@ internal sealed class DockerRuntimeManager : IDockerRuntimeManager
         _logger.LogInformation("Docker runtime stopped id={RuntimeId}", handle.RuntimeId);
     }
 
-    public async Task<string> RecreateAsync(DockerRuntimeHandle handle, CancellationToken cancellationToken = default)
+    public async Task<string?> RecreateAsync(DockerRuntimeHandle handle, CancellationToken cancellationToken = default)
     {
         await TryRemoveRuntimeAsync(handle.RuntimeId, cancellationToken);
         var buildError = await CreateContainerAsync(handle.RuntimeId, handle.HostWorkspacePath, cancellationToken);
@@ -392,7 +392,7 @@ internal sealed class DockerRuntimeManager : IDockerRuntimeManager
         throw new InvalidOperationException($"Docker {operation} failed with code {result.ExitCode}: {result.Error}");
     }
 
-    private static async Task<ProcessResult> RunProcessAsync(
+    internal static async Task<ProcessResult> RunProcessAsync(
         string fileName,
         IReadOnlyList<string> arguments,
         CancellationToken cancellationToken)
@@ -432,5 +432,5 @@ internal sealed class DockerRuntimeManager : IDockerRuntimeManager
     private static string BuildRuntimeId(long projectId)
         => $"{RuntimePrefix}{projectId}";
 
-    private sealed record ProcessResult(int ExitCode, string Output, string Error);
+    internal sealed record ProcessResult(int ExitCode, string Output, string Error);
 }

@@ -37,7 +37,7 @@ internal sealed class GitLabIssueMrMcpService : IGitLabIssueMrMcpService
                 Title: issue.Title,
                 State: issue.State ?? "unknown",
                 Labels: issue.Labels?.ToList() ?? [],
-                Url: issue.WebUrl))
+                WebUrl: issue.WebUrl))
             .ToList();
 
         return new GitLabListProjectIssuesResult(mapped);
@@ -58,8 +58,8 @@ internal sealed class GitLabIssueMrMcpService : IGitLabIssueMrMcpService
         return new GitLabIssueContextResult(
             IssueTitle: issue.Title,
             IssueState: issue.State?.ToString() ?? "unknown",
-            IssueLabels: issue.Labels?.ToList() ?? [],
-            MrUrl: linkedMr?.WebUrl);
+            Labels: issue.Labels?.ToList() ?? [],
+            MergeRequestUrl: linkedMr?.WebUrl);
     }
 
     public async Task<GitLabAddIssueCommentResult> AddIssueCommentAsync(
@@ -170,8 +170,8 @@ internal sealed class GitLabIssueMrMcpService : IGitLabIssueMrMcpService
 
         return new GitLabSearchIssueCommentsResult(
             Matches: limited,
-            ScannedComments: comments.Count,
-            TotalMatches: matches.Count);
+            TotalComments: comments.Count,
+            MatchCount: matches.Count);
     }
 
     public async Task<GitLabReadIssueCommentsResult> ReadIssueCommentsAsync(

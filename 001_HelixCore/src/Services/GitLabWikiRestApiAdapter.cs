@@ -84,8 +84,8 @@ internal sealed class GitLabWikiRestApiAdapter : IGitLabWikiRestApiAdapter
         return hits
             .Select(item => new GitLabWikiSearchHit(
                 Slug: ToSlug(item.Path ?? item.Filename ?? string.Empty),
-                Line: item.StartLine,
-                Snippet: item.Data ?? string.Empty))
+                StartLine: item.StartLine,
+                Data: item.Data ?? string.Empty))
             .ToList();
     }
 

@@ -201,7 +201,7 @@ internal sealed class GitRemoteMcpService(
                 true,
                 [],
                 head.Output.Trim(),
-                PushSucceeded: true,
+                Pushed: true,
                 Combine(merge) + pushOutput);
         }
 
@@ -227,7 +227,7 @@ internal sealed class GitRemoteMcpService(
 
         // The conflicted merge is left in progress. CompleteMergeAsync or AbortMergeAsync must
         // follow before another merge.
-        return new GitRemoteUpdateResult(targetBranch, false, conflictFiles, null, PushSucceeded: false, Combine(merge));
+        return new GitRemoteUpdateResult(targetBranch, false, conflictFiles, null, Pushed: false, Combine(merge));
     }
 
     public async Task<GitRemoteCompleteMergeResult> CompleteMergeAsync(CancellationToken cancellationToken = default)
@@ -266,7 +266,7 @@ internal sealed class GitRemoteMcpService(
         await UpdateSubmodulesAsync(repositoryRoot, cancellationToken);
 
         logger.LogInformation("Completed merge commit {CommitSha} on {Branch} and pushed", head.Output.Trim(), context.Branch);
-        return new GitRemoteCompleteMergeResult(head.Output.Trim(), PushSucceeded: true, pushOutput);
+        return new GitRemoteCompleteMergeResult(head.Output.Trim(), Pushed: true, pushOutput);
     }
 
     public async Task<GitRemoteAbortMergeResult> AbortMergeAsync(CancellationToken cancellationToken = default)

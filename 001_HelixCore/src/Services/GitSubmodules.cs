@@ -136,7 +136,7 @@ internal static class GitSubmodules
         return ["-c", "url." + credentialedPrefix + ".insteadOf=" + httpsPrefix];
     }
 
-    private static async Task<(int ExitCode, string Output, string Error)> RunAsync(string workingDirectory, IReadOnlyList<string> arguments, CancellationToken cancellationToken)
+    internal static async Task<(int ExitCode, string Output, string Error)> RunAsync(string workingDirectory, IReadOnlyList<string> arguments, CancellationToken cancellationToken)
     {
         var startInfo = new ProcessStartInfo("git")
         {

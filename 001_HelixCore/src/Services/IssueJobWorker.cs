@@ -252,14 +252,14 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
             // branch.
             var gitRemoteContext = new GitRemoteRunContext(
                 Remote: "origin",
-                BranchName: branchName,
+                Branch: branchName,
                 TargetBranch: targetBranch);
             mcpHandle = await _mcpGenerationManager.GenerateAsync(
                 _workItem, runId, runtimeHandle, gitRemoteContext, cancellationToken);
 
             agentSessionHandle = await _agentSessionManager.StartAsync(
-                _workItem, runId, runtimeHandle, mcpOverrides: null, mcpHandle.Endpoint,
-                modelOverride: null, cancellationToken);
+                _workItem, runId, runtimeHandle, systemPrompt: null, mcpHandle.Endpoint,
+                excludedBuiltInTools: null, cancellationToken);
 
             LogWorkerRuntimeSetupCompletedForWorkitemkeyRunid(_workItem.Key, runId);
 

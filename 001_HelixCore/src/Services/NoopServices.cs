@@ -20,9 +20,9 @@ internal sealed class NoopDockerRuntimeManager : IDockerRuntimeManager
         // The workspace is the system temp directory, and the container id only mirrors the run,
         // e.g. runId "r1" gives "docker-r1".
         return Task.FromResult(new DockerRuntimeHandle(
-            ContainerId: $"docker-{runId}",
+            RuntimeId: $"docker-{runId}",
             RunId: runId,
-            WorkspacePath: Path.GetTempPath()));
+            HostWorkspacePath: Path.GetTempPath()));
     }
 
     public Task StopAsync(
@@ -65,9 +65,9 @@ internal sealed class NoopRepoRuntimePool : IRepoRuntimePool
         cancellationToken.ThrowIfCancellationRequested();
 
         return Task.FromResult(new DockerRuntimeHandle(
-            ContainerId: $"docker-{runId}",
+            RuntimeId: $"docker-{runId}",
             RunId: runId,
-            WorkspacePath: Path.GetTempPath()));
+            HostWorkspacePath: Path.GetTempPath()));
     }
 
     public Task ReleaseAsync(long projectId, CancellationToken cancellationToken = default)

@@ -153,7 +153,7 @@ internal sealed partial class ReviewDiscoveryService(
             }
 
             LogMergeRequestEligible(projectId, mergeRequest.Iid, issueIid.Value);
-            return new WorkItem(projectId, 0, 0, mergeRequest.Title ?? string.Empty)
+            return new WorkItem(projectId, 0, 0, mergeRequest.Title ?? string.Empty, 0)
             {
                 Kind = WorkItemKind.Review,
                 MergeRequestIid = mergeRequest.Iid,

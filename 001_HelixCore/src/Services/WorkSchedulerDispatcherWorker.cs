@@ -136,7 +136,7 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
             else
             {
                 _retryAttempts.TryRemove(workItem.Key, out _);
-                if (result.State == JobWorkerTerminalState.Succeeded &&
+                if (result.State == JobWorkerTerminalState.Completed &&
                     workItem.Kind == WorkItemKind.Issue)
                 {
                     await this.TryEnqueueFollowUpReviewAsync(workItem, stoppingToken);

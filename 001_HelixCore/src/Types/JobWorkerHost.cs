@@ -1,11 +1,3 @@
-using Helix.Core.Configuration;
-using Helix.Core.Git;
-using Helix.Core.GitLab;
-using Helix.Core.LLM;
-using Helix.Core.Observability;
-using Helix.Core.Options;
-using Helix.Core.Tools;
-
 using Microsoft.Extensions.Hosting;
 
 

@@ -16,6 +16,6 @@ public interface IDockerRuntimeManager
 {
     Task<DockerRuntimeHandle> StartAsync(Types.WorkItem workItem, string runId, string branchName, CancellationToken cancellationToken = default);
     Task StopAsync(DockerRuntimeHandle handle, CancellationToken cancellationToken = default);
-    Task<string> RecreateAsync(DockerRuntimeHandle handle, CancellationToken cancellationToken = default);
+    Task<string?> RecreateAsync(DockerRuntimeHandle handle, CancellationToken cancellationToken = default);
     Task<IReadOnlyCollection<long>> DiscoverRunningRuntimeRepoIdsAsync(CancellationToken cancellationToken = default);
 }

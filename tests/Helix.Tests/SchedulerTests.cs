@@ -1,0 +1,81 @@
+using Helix.Core.Contracts.Services;
+using Helix.Core.Services;
+using Helix.Core.Types;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Helix.Tests;
+
+public class SchedulerTests
+{
+    private static WorkItem Issue(long iid, int priority = 0, WorkItemKind kind = WorkItemKind.Issue) =>
+        new(1, iid, iid, "issue " + iid, priority) { Kind = kind };
+
+    private static WorkSchedulerService Scheduler(TestHost testHost) =>
+        testHost.Build().Services.GetRequiredService<WorkSchedulerService>();
+
+    [Fact]
+    public async Task A_key_queued_or_running_is_refused_until_released()
+    {
+        using var testHost = new TestHost();
+        var scheduler = Scheduler(testHost);
+
+        Assert.True(await scheduler.EnqueueAsync(Issue(1)));
+        Assert.False(await scheduler.EnqueueAsync(Issue(1)));
+        Assert.True(await scheduler.EnqueueAsync(Issue(1, kind: WorkItemKind.Chat)));
+
+        WorkItem running = await scheduler.DequeueAsync(CancellationToken.None);
+        Assert.False(await scheduler.EnqueueAsync(Issue(1)));
+
+        scheduler.ReleaseWorkerSlot(running);
+        Assert.True(await scheduler.EnqueueAsync(Issue(1)));
+    }
+
+    [Fact]
+    public async Task Max_jobs_holds_back_a_dequeue_until_a_slot_is_released()
+    {
+        using var testHost = new TestHost(maxJobs: 1);
+        var scheduler = Scheduler(testHost);
+        await scheduler.EnqueueAsync(Issue(1));
+        await scheduler.EnqueueAsync(Issue(2));
+
+        WorkItem first = await scheduler.DequeueAsync(CancellationToken.None);
+        Task<WorkItem> second = scheduler.DequeueAsync(CancellationToken.None);
+        await Task.Delay(200);
+        Assert.False(second.IsCompleted);
+        Assert.Equal(1, scheduler.GetActiveWorkerCount());
+
+        scheduler.ReleaseWorkerSlot(first);
+        Assert.Equal(2, (await second.WaitAsync(TimeSpan.FromSeconds(5))).IssueIid);
+    }
+
+    [Fact]
+    public async Task Higher_priority_leaves_first_then_the_oldest()
+    {
+        using var testHost = new TestHost(maxJobs: 3);
+        var scheduler = Scheduler(testHost);
+        await scheduler.EnqueueAsync(Issue(1) with { EnqueuedAtUtc = DateTimeOffset.UtcNow.AddSeconds(-5) });
+        await scheduler.EnqueueAsync(Issue(2, priority: 5));
+        await scheduler.EnqueueAsync(Issue(3) with { EnqueuedAtUtc = DateTimeOffset.UtcNow.AddSeconds(-9) });
+
+        long[] order =
+        [
+            (await scheduler.DequeueAsync(CancellationToken.None)).IssueIid,
+            (await scheduler.DequeueAsync(CancellationToken.None)).IssueIid,
+            (await scheduler.DequeueAsync(CancellationToken.None)).IssueIid,
+        ];
+
+        Assert.Equal([2L, 3L, 1L], order);
+    }
+
+    [Fact]
+    public void Conversation_keeps_the_newest_messages_that_fit_and_counts_the_rest()
+    {
+        ConversationMessage[] messages = [new(1, "aaaa"), new(2, "bbbb"), new(3, "cccc")];
+
+        var all = ConversationContextBuilder.Build(messages, 14);
+        var recent = ConversationContextBuilder.Build(messages, 13);
+
+        Assert.Equal(("aaaa\nbbbb\ncccc", false, 0), (all.History, all.HasOmissions, all.OmittedCount));
+        Assert.Equal(("bbbb\ncccc", true, 1), (recent.History, recent.HasOmissions, recent.OmittedCount));
+    }
+}
