@@ -74,7 +74,7 @@ public sealed partial class CopilotSession : IAsyncDisposable
 
     private async Task<string> AnswerAsync(string prompt, CancellationToken cancellationToken)
     {
-        var calls = CallLine().Matches(prompt);
+        var calls = FindCalls(prompt);
         var client = await ConnectAsync(cancellationToken);
         if (client is null)
         {
@@ -88,11 +88,10 @@ public sealed partial class CopilotSession : IAsyncDisposable
         }
 
         var answer = new StringBuilder();
-        foreach (Match call in calls)
+        foreach (var (toolName, json) in calls)
         {
-            var toolName = call.Groups["tool"].Value;
             var callId = Guid.NewGuid().ToString("N");
-            var (success, text) = await CallToolAsync(client, toolName, call.Groups["args"].Value, callId, cancellationToken);
+            var (success, text) = await CallToolAsync(client, toolName, json, callId, cancellationToken);
             answer.Append(toolName).Append(success ? " -> " : " failed: ").AppendLine(text);
         }
 
@@ -201,8 +200,41 @@ public sealed partial class CopilotSession : IAsyncDisposable
         }
     }
 
-    [GeneratedRegex(@"/call\s+(?<tool>[A-Za-z0-9_\-]+)\s+(?<args>\{.*\})[ \t]*$", RegexOptions.Multiline)]
-    private static partial Regex CallLine();
+    /// <summary>
+    /// Each "/call name {...}" fragment, the JSON object read up to its closing brace on the same
+    /// line, so text that follows it on that line is not part of the call.
+    /// </summary>
+    private static List<(string Tool, string Json)> FindCalls(string prompt)
+    {
+        var calls = new List<(string, string)>();
+        foreach (Match call in CallStart().Matches(prompt))
+        {
+            int start = call.Index + call.Length, depth = 0;
+            bool inString = false, escaped = false;
+            for (int i = start; i < prompt.Length && prompt[i] != '\n'; i++)
+            {
+                char c = prompt[i];
+                if (inString)
+                {
+                    (escaped, inString) = escaped ? (false, true) : (c == '\\', c != '"');
+                }
+                else if (c == '"')
+                {
+                    inString = true;
+                }
+                else if ((depth += c == '{' ? 1 : c == '}' ? -1 : 0) == 0)
+                {
+                    calls.Add((call.Groups["tool"].Value, prompt[start..(i + 1)]));
+                    break;
+                }
+            }
+        }
+
+        return calls;
+    }
+
+    [GeneratedRegex(@"/call\s+(?<tool>[A-Za-z0-9_\-]+)[ \t]+(?=\{)")]
+    private static partial Regex CallStart();
 
     private sealed class Subscription(Action dispose) : IDisposable
     {
