@@ -346,17 +346,27 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
         }
     }
 
-    private async Task<ReadCommentsResult> ReactToReadableCommentsAsync(
+    private Task<ReadCommentsResult> ReactToReadableCommentsAsync(CancellationToken cancellationToken) =>
+        ReadConversationAsync(_gitService, _readMessageStore, _workItem, cancellationToken);
+
+    /// <summary>
+    /// Reads the issue's conversation against the work item's read marker. The chat worker reads
+    /// its issue the same way.
+    /// </summary>
+    internal static async Task<ReadCommentsResult> ReadConversationAsync(
+        IGitService gitService,
+        IReadMessageStore readMessageStore,
+        WorkItem workItem,
         CancellationToken cancellationToken)
     {
-        NGitLab.Models.Session currentUser = await _gitService.GetCurrentUserAsync(cancellationToken);
-        List<NGitLab.Models.ProjectIssueNote> notes = await _gitService.GetIssueCommentsAsync(
-            _workItem.ProjectId,
-            _workItem.IssueIid,
+        NGitLab.Models.Session currentUser = await gitService.GetCurrentUserAsync(cancellationToken);
+        List<NGitLab.Models.ProjectIssueNote> notes = await gitService.GetIssueCommentsAsync(
+            workItem.ProjectId,
+            workItem.IssueIid,
             cancellationToken);
 
-        long lastProcessedNoteId = await _readMessageStore.GetLastProcessedNoteIdAsync(
-            _workItem.Key, cancellationToken);
+        long lastProcessedNoteId = await readMessageStore.GetLastProcessedNoteIdAsync(
+            workItem.Key, cancellationToken);
 
         // System notes and notes without an author are dropped from both the transcript and the
         // unread set. Ties on CreatedAt are broken by NoteId.
@@ -482,7 +492,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
         }
     }
 
-    private sealed record ReadCommentsResult(
+    internal sealed record ReadCommentsResult(
         IReadOnlyList<ConversationMessage> Transcript,
         IReadOnlyList<long> NewNoteIds,
         long? PendingNoteId);

@@ -16,6 +16,7 @@ internal sealed class IssueJobWorkerFactory(IServiceProvider serviceProvider) : 
         {
             WorkItemKind.Issue => ActivatorUtilities.CreateInstance<IssueJobWorker>(serviceProvider, workItem),
             WorkItemKind.Review => ActivatorUtilities.CreateInstance<ReviewJobWorker>(serviceProvider, workItem),
+            WorkItemKind.Chat => ActivatorUtilities.CreateInstance<ChatJobWorker>(serviceProvider, workItem),
             _ => throw new NotSupportedException($"No worker runs {workItem.Kind} items."),
         };
         return ValueTask.FromResult(worker);
