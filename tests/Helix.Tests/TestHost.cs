@@ -7,7 +7,7 @@ namespace Helix.Tests;
 /// <summary>A temporary folder with a Helix config file, and the host the program builds from it.</summary>
 internal sealed class TestHost : IDisposable
 {
-    public TestHost(string gitHost = "http://127.0.0.1:9", string extraOrchestrator = "", int maxJobs = 2)
+    public TestHost(string gitHost = "http://127.0.0.1:9", string extraOrchestrator = "", int maxJobs = 2, int promptTimeout = 60)
     {
         Folder = Directory.CreateTempSubdirectory("helix-test-").FullName;
         ConfigPath = Path.Combine(Folder, "helix.toml");
@@ -28,7 +28,7 @@ internal sealed class TestHost : IDisposable
             [provider]
             type = "github-copilot"
             model = "stand-in"
-            prompt_timeout_seconds = 60
+            prompt_timeout_seconds = {promptTimeout}
             access_token = "token"
 
             [database]
@@ -37,6 +37,10 @@ internal sealed class TestHost : IDisposable
     }
 
     public string Folder { get; }
+
+    /// <summary>Points <c>[git].host</c> at <paramref name="url"/>, known once the stand-in has started.</summary>
+    public void PointAt(string url) =>
+        File.WriteAllText(ConfigPath, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(ConfigPath), "host = \".*\"", $"host = \"{url}\""));
 
     public string ConfigPath { get; }
 
@@ -48,8 +52,36 @@ internal sealed class TestHost : IDisposable
         return builder.Build();
     }
 
+    /// <summary>
+    /// Builds the host and starts its first <paramref name="count"/> hosted services, in the
+    /// program's order: database, poller, dispatcher.
+    /// </summary>
+    public async Task<IHost> StartAsync(int count = 3)
+    {
+        IHost host = Build();
+        foreach (var service in host.Services.GetServices<IHostedService>().Take(count))
+        {
+            await service.StartAsync(CancellationToken.None);
+        }
+
+        _started.Add(host);
+        return host;
+    }
+
+    private readonly List<IHost> _started = [];
+
     public void Dispose()
     {
+        foreach (var host in _started)
+        {
+            foreach (var service in host.Services.GetServices<IHostedService>().Reverse())
+            {
+                service.StopAsync(CancellationToken.None).GetAwaiter().GetResult();
+            }
+
+            host.Dispose();
+        }
+
         try
         {
             Directory.Delete(Folder, recursive: true);
