@@ -52,6 +52,25 @@ internal sealed class TestHost : IDisposable
         return builder.Build();
     }
 
+    /// <summary>Puts stubs/docker first on PATH, with its state in the test's folder.</summary>
+    public void UseDockerStandIn()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "Helix.sln")))
+        {
+            root = root.Parent!;
+        }
+
+        string docker = Path.Combine(root.FullName, "stubs", "docker");
+        string path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        if (!path.StartsWith(docker, StringComparison.Ordinal))
+        {
+            Environment.SetEnvironmentVariable("PATH", docker + Path.PathSeparator + path);
+        }
+
+        Environment.SetEnvironmentVariable("HELIX_DOCKER_STATE", Path.Combine(Folder, "docker"));
+    }
+
     /// <summary>
     /// Builds the host and starts its first <paramref name="count"/> hosted services, in the
     /// program's order: database, poller, dispatcher.
