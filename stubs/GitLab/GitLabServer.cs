@@ -28,8 +28,6 @@ public sealed partial class GitLabServer
         }
     }
 
-    public string DataFolder => Path.GetDirectoryName(_projects.FirstOrDefault()?.Repo.Path ?? "") ?? "";
-
     /// <summary>Builds the stand-in: <c>--seed FILE</c> (default seed.json beside it), <c>--data FOLDER</c>, <c>--urls URL</c>.</summary>
     public static async Task<WebApplication> BuildAsync(string[] args)
     {

@@ -160,9 +160,6 @@ public sealed partial class GitLabServer
                 _links.Add(link);
                 result = new { source_issue = IssueJson(issue), target_issue = IssueJson(target), link_type = link.LinkType };
                 break;
-            case ("GET", ["resource_state_events" or "resource_label_events"]):
-                result = new List<object>();
-                break;
             default:
                 throw new GitLabError(404, "404 Not Found");
         }
