@@ -95,6 +95,9 @@ public class JobTests
         Assert.Equal($"# Demo\n{runtime.HostWorkspacePath}\n[exit code: 0]", quick);
         Assert.Contains("[still running; shell_id: ", started);
         Assert.Equal("late\n[exit code: 0]", late);
+        Assert.EndsWith("running", await CallAsync("docker_status", new { }));
+        Assert.EndsWith("recreated.", await CallAsync("docker_recreate", new { }));
+        Assert.EndsWith("restarted.", await CallAsync("docker_restart", new { }));
         await host.Services.GetRequiredService<IMcpGenerationManager>().CleanupAsync(mcp);
     }
 
