@@ -100,6 +100,7 @@ public sealed partial class CopilotSession : IAsyncDisposable
 
     private async Task<(bool Success, string Text)> CallToolAsync(McpClient client, string toolName, string json, string callId, CancellationToken cancellationToken)
     {
+        Raise(new ToolExecutionStartEvent { Data = new() { ToolName = toolName, McpServerName = ServerName, McpToolName = toolName, ToolCallId = callId, Arguments = json } });
         Dictionary<string, object?> arguments;
         try
         {
@@ -108,12 +109,9 @@ public sealed partial class CopilotSession : IAsyncDisposable
         }
         catch (JsonException ex)
         {
-            arguments = [];
-            Raise(new ToolExecutionStartEvent { Data = new() { ToolName = toolName, McpServerName = ServerName, McpToolName = toolName, ToolCallId = callId, Arguments = json } });
             return Complete(callId, false, "invalid_arguments", ex.Message);
         }
 
-        Raise(new ToolExecutionStartEvent { Data = new() { ToolName = toolName, McpServerName = ServerName, McpToolName = toolName, ToolCallId = callId, Arguments = arguments } });
         try
         {
             var result = await client.CallToolAsync(toolName, arguments, cancellationToken: cancellationToken);
