@@ -15,12 +15,10 @@ public sealed class CopilotClient : IAsyncDisposable
 {
     private bool _started;
 
+    /// <summary>The stand-in model works with no token and touches no files, so the options are not kept.</summary>
     public CopilotClient(CopilotClientOptions options)
     {
-        Options = options;
     }
-
-    public CopilotClientOptions Options { get; }
 
     public ClientRpc Rpc { get; } = new();
 
@@ -44,8 +42,8 @@ public sealed class CopilotClient : IAsyncDisposable
             throw new InvalidOperationException("The Copilot client is not started.");
         }
 
-        // Servers named in the session config win over the client-level registrations of the same name.
-        var servers = Rpc.Mcp.Config.Servers.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
+        // Servers named in the session config win over the enabled client-level registrations of the same name.
+        var servers = Rpc.Mcp.Config.EnabledServers.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
         foreach (var (name, server) in config.McpServers ?? new Dictionary<string, McpServerConfig>())
         {
             if (server is McpHttpServerConfig http)
@@ -82,17 +80,10 @@ public static class PermissionHandler
         _ => Task.FromResult(new PermissionRequestResult { Kind = "approved" });
 }
 
+/// <summary>The stand-in model has no built-in tools, so excluding some changes nothing.</summary>
 public sealed class ToolSet
 {
-    private readonly List<string> _builtIn = [];
-
-    public IReadOnlyList<string> BuiltIn => _builtIn;
-
-    public ToolSet AddBuiltIn(params string[] names)
-    {
-        _builtIn.AddRange(names);
-        return this;
-    }
+    public ToolSet AddBuiltIn(params string[] names) => this;
 }
 
 public enum SystemMessageMode

@@ -8,7 +8,8 @@ public sealed class McpConfigApi
     private readonly Dictionary<string, McpHttpServerConfig> _servers = new(StringComparer.Ordinal);
     private readonly HashSet<string> _enabled = new(StringComparer.Ordinal);
 
-    internal IReadOnlyDictionary<string, McpHttpServerConfig> Servers => _servers;
+    /// <summary>The registered servers that are enabled; only these join a new session.</summary>
+    internal IEnumerable<KeyValuePair<string, McpHttpServerConfig>> EnabledServers => _servers.Where(pair => _enabled.Contains(pair.Key));
 
     public Task RemoveAsync(string name, CancellationToken cancellationToken = default)
     {

@@ -27,8 +27,6 @@ public sealed partial class CopilotSession : IAsyncDisposable
         _servers = servers;
     }
 
-    public string SessionId { get; } = Guid.NewGuid().ToString("N");
-
     public SessionRpc Rpc { get; } = new();
 
     public IDisposable On<TEvent>(Action<TEvent> handler) where TEvent : SessionEvent

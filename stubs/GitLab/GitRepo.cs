@@ -15,7 +15,7 @@ public sealed class GitRepo(string path)
 {
     public string Path { get; } = path;
 
-    public static async Task<GitResult> RunAsync(string workingDirectory, IEnumerable<string> arguments, string? input = null, IDictionary<string, string>? environment = null)
+    public static async Task<GitResult> RunAsync(string workingDirectory, IEnumerable<string> arguments)
     {
         var startInfo = new ProcessStartInfo("git")
         {
@@ -30,19 +30,9 @@ public sealed class GitRepo(string path)
             startInfo.ArgumentList.Add(argument);
         }
 
-        foreach (var (key, value) in environment ?? new Dictionary<string, string>())
-        {
-            startInfo.Environment[key] = value;
-        }
-
         using var process = Process.Start(startInfo)!;
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
-        if (input is not null)
-        {
-            await process.StandardInput.WriteAsync(input);
-        }
-
         process.StandardInput.Close();
         await process.WaitForExitAsync();
         return new GitResult(process.ExitCode, await output, await error);
