@@ -1,6 +1,7 @@
 using Helix.Core.Services;
 using Helix.Core.Types;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace Helix.Tests;
 
@@ -14,10 +15,14 @@ public class PollingTests
         await Wait.UntilAsync(() => Task.FromResult(scheduler.GetQueuedCount() >= expected), $"{expected} queued items");
         // A few more polls: what was skipped stays skipped, and nothing is queued twice.
         await Task.Delay(2500);
+        // The poller stops first, so a released item is not queued again while the queue drains.
+        await host.Services.GetServices<IHostedService>().ElementAt(1).StopAsync(CancellationToken.None);
         var keys = new List<string>();
         while (scheduler.GetQueuedCount() > 0)
         {
-            keys.Add((await scheduler.DequeueAsync(CancellationToken.None)).Key);
+            WorkItem item = await scheduler.DequeueAsync(CancellationToken.None);
+            keys.Add(item.Key);
+            scheduler.ReleaseWorkerSlot(item);
         }
 
         return keys;

@@ -7,8 +7,8 @@ namespace Helix.Tests;
 
 public class SchedulerTests
 {
-    private static WorkItem Issue(long iid, int priority = 0, WorkItemKind kind = WorkItemKind.Issue) =>
-        new(1, iid, iid, "issue " + iid, priority) { Kind = kind };
+    private static WorkItem Issue(long iid, int priority = 0, WorkItemKind kind = WorkItemKind.Issue, long project = 1) =>
+        new(project, iid, iid, "issue " + iid, priority) { Kind = kind };
 
     private static WorkSchedulerService Scheduler(TestHost testHost) =>
         testHost.Build().Services.GetRequiredService<WorkSchedulerService>();
@@ -49,13 +49,37 @@ public class SchedulerTests
     }
 
     [Fact]
+    public async Task A_running_issue_holds_back_its_projects_next_issue_or_review_but_not_others()
+    {
+        using var testHost = new TestHost(maxJobs: 4);
+        var scheduler = Scheduler(testHost);
+        await scheduler.EnqueueAsync(Issue(1));
+        await scheduler.EnqueueAsync(Issue(2, kind: WorkItemKind.Review));
+        await scheduler.EnqueueAsync(Issue(3, project: 2));
+        await scheduler.EnqueueAsync(Issue(4, kind: WorkItemKind.Chat));
+
+        WorkItem running = await scheduler.DequeueAsync(CancellationToken.None);
+        WorkItem otherProject = await scheduler.DequeueAsync(CancellationToken.None);
+        WorkItem chat = await scheduler.DequeueAsync(CancellationToken.None);
+        Task<WorkItem> held = scheduler.DequeueAsync(CancellationToken.None);
+        Assert.Equal([1L, 3L, 4L], [running.IssueIid, otherProject.IssueIid, chat.IssueIid]);
+
+        scheduler.ReleaseWorkerSlot(chat);
+        await Task.Delay(200);
+        Assert.False(held.IsCompleted);
+
+        scheduler.ReleaseWorkerSlot(running);
+        Assert.Equal(WorkItemKind.Review, (await held.WaitAsync(TimeSpan.FromSeconds(5))).Kind);
+    }
+
+    [Fact]
     public async Task Higher_priority_leaves_first_then_the_oldest()
     {
         using var testHost = new TestHost(maxJobs: 3);
         var scheduler = Scheduler(testHost);
         await scheduler.EnqueueAsync(Issue(1) with { EnqueuedAtUtc = DateTimeOffset.UtcNow.AddSeconds(-5) });
-        await scheduler.EnqueueAsync(Issue(2, priority: 5));
-        await scheduler.EnqueueAsync(Issue(3) with { EnqueuedAtUtc = DateTimeOffset.UtcNow.AddSeconds(-9) });
+        await scheduler.EnqueueAsync(Issue(2, priority: 5, project: 2));
+        await scheduler.EnqueueAsync(Issue(3, project: 3) with { EnqueuedAtUtc = DateTimeOffset.UtcNow.AddSeconds(-9) });
 
         long[] order =
         [

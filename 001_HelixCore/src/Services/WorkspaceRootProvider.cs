@@ -13,9 +13,6 @@ internal sealed class WorkspaceRootProvider(IConfigService configService, IGitSe
     private const string RepoFolder = "repo";
     private const string LogsFolder = "logs";
 
-    /// <summary>One gate per project, so two runs never run git in the same clone at once.</summary>
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<long, SemaphoreSlim> _gates = new();
-
     public string WorkspaceRoot { get; } = Path.GetFullPath(configService.Config.Orchestrator.WorkspaceDir);
 
     public string GetRepoClonePath(long projectId) => Path.Combine(ProjectFolder(projectId), RepoFolder);
@@ -52,20 +49,6 @@ internal sealed class WorkspaceRootProvider(IConfigService configService, IGitSe
     /// <paramref name="branchName"/>, cutting it from <c>origin/HEAD</c> when the remote has no such branch.
     /// </summary>
     public async Task<RepoCloneResult> EnsureRepoCloneAsync(WorkItem workItem, string branchName, CancellationToken cancellationToken = default)
-    {
-        SemaphoreSlim gate = _gates.GetOrAdd(workItem.ProjectId, _ => new SemaphoreSlim(1, 1));
-        await gate.WaitAsync(cancellationToken);
-        try
-        {
-            return await CloneOrUpdateAsync(workItem, branchName, cancellationToken);
-        }
-        finally
-        {
-            gate.Release();
-        }
-    }
-
-    private async Task<RepoCloneResult> CloneOrUpdateAsync(WorkItem workItem, string branchName, CancellationToken cancellationToken)
     {
         string clonePath = GetRepoClonePath(workItem.ProjectId);
         string cloneUrl = await gitService.GetProjectCloneUrlAsync(workItem.ProjectId, cancellationToken);
