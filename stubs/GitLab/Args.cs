@@ -29,9 +29,10 @@ public sealed class Args
                 args._values[key] = string.Join(',', value.ToArray());
             }
         }
-        else if (request.ContentType?.Contains("json", StringComparison.OrdinalIgnoreCase) == true)
+        else if (request.ContentType?.Contains("json", StringComparison.OrdinalIgnoreCase) == true
+            && await new StreamReader(request.Body).ReadToEndAsync() is { Length: > 0 } body)
         {
-            using var document = await JsonDocument.ParseAsync(request.Body);
+            using var document = JsonDocument.Parse(body);
             if (document.RootElement.ValueKind == JsonValueKind.Object)
             {
                 foreach (var property in document.RootElement.EnumerateObject())

@@ -142,7 +142,8 @@ public sealed partial class GitLabServer
 
         if (a["milestone_id"] is { } milestone)
         {
-            issue.MilestoneId = long.TryParse(milestone, out long mid) && mid > 0 ? mid : null;
+            // Like GitLab, a milestone id that is not one of the project's leaves the issue without one.
+            issue.MilestoneId = long.TryParse(milestone, out long mid) && ProjectOf(issue.ProjectId.ToString()).Milestones.Any(m => m.Id == mid) ? mid : null;
         }
 
         issue.State = a["state_event"] switch
