@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using Helix.Core.Contracts.Services;
 using Helix.Core.Types;
 using Microsoft.AspNetCore.Builder;
@@ -143,10 +144,12 @@ internal sealed class McpCsharpGenerationManager : IMcpGenerationManager
         builder.Services.AddSingleton<IGitLabIssueMrMcpService, GitLabIssueMrMcpService>();
         builder.Services.AddSingleton<IGitLabRepositoryMcpService, GitLabRepositoryMcpService>();
         builder.Services.AddSingleton<IGitLabWikiMcpService, GitLabWikiMcpService>();
+        builder.Services.AddSingleton<IGitLabPlanningMcpService, GitLabPlanningMcpService>();
         builder.Services.AddSingleton<IReviewMcpService, ReviewMcpService>();
         builder.Services.AddMcpServer()
             .WithHttpTransport()
             .WithTools<HelixReviewMcpTools>()
+            .WithTools(ReviewReadTools())
             .WithTools<HelixSandboxMcpTools>();
 
         var app = builder.Build();
@@ -201,6 +204,15 @@ internal sealed class McpCsharpGenerationManager : IMcpGenerationManager
             throw;
         }
     }
+
+    /// <summary>
+    /// The tools of <see cref="HelixChatMcpTools"/> that the review prompt names: the read-only
+    /// repository, issue and wiki tools, so a review reads GitLab through the chat's own tools.
+    /// </summary>
+    private static IEnumerable<McpServerTool> ReviewReadTools() =>
+        typeof(HelixChatMcpTools).GetMethods()
+            .Where(method => method.GetCustomAttribute<McpServerToolAttribute>() is { Name: { } name } && ReviewJobWorker.AllowedMcpToolNames.Contains(name))
+            .Select(method => McpServerTool.Create(method, request => ActivatorUtilities.CreateInstance<HelixChatMcpTools>(request.Services!)));
 
     public async Task<McpGenerationHandle> GenerateChatAsync(
         WorkItem workItem,

@@ -50,9 +50,10 @@ internal sealed partial class ReviewJobWorker(
     };
 
     /// <summary>
-    /// In this class the list is used only to name the loopback tools in the prompt.
+    /// In this class the list is used only to name the loopback tools in the prompt; the review
+    /// server takes the chat tools it names.
     /// </summary>
-    private static readonly string[] AllowedMcpToolNames =
+    internal static readonly string[] AllowedMcpToolNames =
     {
         "flag_code",
         "add_general_note",
