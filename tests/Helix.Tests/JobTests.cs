@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Helix.Core.Contracts.Services;
+using Helix.Core.Services;
 using Helix.Core.Types;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Client;
@@ -67,6 +68,64 @@ public class JobTests
         Assert.Contains(notes, body => body.StartsWith("Helix retry scheduled. Attempt 1/1. Backoff: 1s."));
         Assert.True(notes.Count(body => body.StartsWith("Helix job started")) >= 2);
         Assert.Equal(["Helix::Interaction Required"], await LabelsAsync(standIn, $"projects/1/issues/{iid}"));
+    }
+
+    [Fact]
+    public async Task Retries_go_on_when_the_retry_notice_cannot_be_posted_and_stop_once_exhausted()
+    {
+        // The default git host refuses every call, so each retry notice fails.
+        using var testHost = new TestHost(extraOrchestrator: SystemMessages);
+        var host = testHost.Build();
+        var factory = new RetryableWorkerFactory();
+        var dispatcher = ActivatorUtilities.CreateInstance<WorkSchedulerDispatcherWorker>(host.Services, factory);
+        await dispatcher.StartAsync(CancellationToken.None);
+        await host.Services.GetRequiredService<WorkSchedulerService>().EnqueueAsync(new WorkItem(1, 1, 1, "Chat", 0) { Kind = WorkItemKind.Chat });
+
+        await Wait.UntilAsync(() => Task.FromResult(factory.Runs == 2), "the retry", 20);
+        await Task.Delay(4000);
+        await dispatcher.StopAsync(CancellationToken.None);
+
+        Assert.Equal(2, factory.Runs);
+    }
+
+    private sealed class RetryableWorkerFactory : IJobWorkerFactory, IJobWorker
+    {
+        public int Runs;
+
+        public ValueTask<IJobWorker> CreateAsync(WorkItem workItem, CancellationToken cancellationToken = default) => ValueTask.FromResult<IJobWorker>(this);
+
+        public Task<JobWorkerResult> RunAsync(CancellationToken cancellationToken)
+        {
+            Interlocked.Increment(ref Runs);
+            return Task.FromResult(new JobWorkerResult(JobWorkerTerminalState.FailedRetryable, "flaky"));
+        }
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    [Fact]
+    public async Task Issue_context_names_the_merge_request_of_that_issue_only()
+    {
+        using var testHost = new TestHost();
+        await using var standIn = await StandIn.StartAsync(testHost.Folder);
+        testHost.PointAt(standIn.Url);
+        long iid = await standIn.CreateIssueAsync("First");
+        async Task<string> OpenMergeRequestAsync(string branch, string title)
+        {
+            await standIn.SendAsync(HttpMethod.Post, "projects/1/repository/branches", new { branch, @ref = "main" });
+            return (await standIn.SendAsync(HttpMethod.Post, "projects/1/merge_requests", new { source_branch = branch, target_branch = "main", title })).GetProperty("web_url").GetString()!;
+        }
+
+        var mcpManager = testHost.Build().Services.GetRequiredService<IMcpGenerationManager>();
+        var mcp = await mcpManager.GenerateAsync(new WorkItem(1, iid, iid, "First", 0), "run", new DockerRuntimeHandle("r", "run", testHost.Folder), new GitRemoteRunContext("origin", $"{iid}-first"));
+        await using var client = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(mcp.Endpoint) }));
+        async Task<string> ContextAsync() => string.Join("\n", (await client.CallToolAsync("gitlab_get_issue_context", new Dictionary<string, object?> { ["projectId"] = 1, ["issueIid"] = iid })).Content.OfType<TextContentBlock>().Select(block => block.Text));
+
+        await OpenMergeRequestAsync("other", $"Issue #{iid}2: Other work");
+        Assert.DoesNotContain("merge_requests", await ContextAsync());
+        string own = await OpenMergeRequestAsync($"{iid}-first", $"Issue #{iid}: First");
+        Assert.Contains($"\"mergeRequestUrl\":\"{own}\"", await ContextAsync());
+        await mcpManager.CleanupAsync(mcp);
     }
 
     [Fact]

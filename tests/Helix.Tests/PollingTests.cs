@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Helix.Core.Services;
 using Helix.Core.Types;
 using Microsoft.Extensions.DependencyInjection;
@@ -46,6 +48,25 @@ public class PollingTests
         var keys = await QueuedKeysAsync(testHost, standIn, 2);
 
         Assert.Equal([$"1:{plain}", $"1:{resumed}"], keys.Order());
+    }
+
+    [Fact]
+    public async Task A_failed_poll_is_tried_again_on_the_next_interval()
+    {
+        using var testHost = new TestHost(maxJobs: 10);
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        string url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}";
+        free.Stop();
+        testHost.PointAt(url);
+        var host = await testHost.StartAsync(count: 2);
+        // Nothing answers yet, so the first polls fail.
+        await Task.Delay(1500);
+        await using var standIn = await StandIn.StartAsync(testHost.Folder, url: url);
+        await standIn.CreateIssueAsync("Plain", assignees: [StandIn.Bot]);
+
+        var scheduler = host.Services.GetRequiredService<WorkSchedulerService>();
+        await Wait.UntilAsync(() => Task.FromResult(scheduler.GetQueuedCount() == 1), "the issue queued once GitLab answers", 20);
     }
 
     [Fact]

@@ -30,7 +30,7 @@ public class ReviewTests
         return (testHost, standIn, mr.GetProperty("iid").GetInt64());
     }
 
-    private static void Git(string folder, params string[] arguments)
+    internal static void Git(string folder, params string[] arguments)
     {
         var startInfo = new ProcessStartInfo("git") { WorkingDirectory = folder, RedirectStandardError = true };
         arguments.ToList().ForEach(startInfo.ArgumentList.Add);

@@ -2,6 +2,7 @@ using Helix.Core.Contracts.Services;
 using Helix.Core.Services;
 using Helix.Core.Types;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Helix.Tests;
 
@@ -89,6 +90,72 @@ public class SchedulerTests
         ];
 
         Assert.Equal([2L, 3L, 1L], order);
+    }
+
+    [Fact]
+    public async Task A_project_acquired_while_its_runtime_is_evicted_starts_after_the_clone_is_removed()
+    {
+        using var testHost = new TestHost(maxJobs: 1, extraOrchestrator: "max_cloned_repositories = 1");
+        var sandbox = new RecordingSandbox();
+        var pool = new RepoRuntimePool(NullLogger<RepoRuntimePool>.Instance, testHost.Build().Services.GetRequiredService<IConfigService>(), sandbox, sandbox);
+        await pool.AcquireAsync(Issue(1), "r1", "1-a");
+        await pool.ReleaseAsync(1);
+
+        // Project 2 takes project 1's place; the removal of project 1's clone waits for the gate.
+        Task other = pool.AcquireAsync(Issue(2, project: 2), "r2", "2-b");
+        Task again = pool.AcquireAsync(Issue(3), "r3", "3-c");
+        sandbox.RemoveGate.SetResult();
+        await Task.WhenAll(other, again);
+
+        Assert.True(sandbox.Events.LastIndexOf("start 1") > sandbox.Events.IndexOf("remove 1"), string.Join(", ", sandbox.Events));
+    }
+
+    /// <summary>Records runtime starts and stops and clone removals; a removal waits for <see cref="RemoveGate"/>.</summary>
+    private sealed class RecordingSandbox : IWorkspaceRootProvider, IDockerRuntimeManager
+    {
+        public List<string> Events { get; } = [];
+
+        public TaskCompletionSource RemoveGate { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public string WorkspaceRoot => Path.GetTempPath();
+
+        public Task<RepoCloneResult> EnsureRepoCloneAsync(WorkItem workItem, string branchName, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+
+        public async Task RemoveRepoCloneAsync(long projectId, CancellationToken cancellationToken = default)
+        {
+            await RemoveGate.Task;
+            Record($"remove {projectId}");
+        }
+
+        public string GetRepoClonePath(long projectId) => Path.Combine(WorkspaceRoot, projectId.ToString());
+
+        public string GetLogsDirectoryPath(long projectId) => throw new NotSupportedException();
+
+        public IReadOnlyCollection<long> DiscoverRepoCloneIds() => [];
+
+        public Task<DockerRuntimeHandle> StartAsync(WorkItem workItem, string runId, string branchName, CancellationToken cancellationToken = default)
+        {
+            Record($"start {workItem.ProjectId}");
+            return Task.FromResult(new DockerRuntimeHandle($"runtime-{workItem.ProjectId}", runId, GetRepoClonePath(workItem.ProjectId)));
+        }
+
+        public Task StopAsync(DockerRuntimeHandle handle, CancellationToken cancellationToken = default)
+        {
+            Record($"stop {handle.RuntimeId}");
+            return Task.CompletedTask;
+        }
+
+        public Task<string?> RecreateAsync(DockerRuntimeHandle handle, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+
+        public Task<IReadOnlyCollection<long>> DiscoverRunningRuntimeRepoIdsAsync(CancellationToken cancellationToken = default) => Task.FromResult<IReadOnlyCollection<long>>([]);
+
+        private void Record(string line)
+        {
+            lock (Events)
+            {
+                Events.Add(line);
+            }
+        }
     }
 
     [Fact]

@@ -32,7 +32,7 @@ internal sealed class StandIn : IAsyncDisposable
 
     public HttpClient BotClient { get; }
 
-    public static async Task<StandIn> StartAsync(string folder, string autopilot = "off")
+    public static async Task<StandIn> StartAsync(string folder, string autopilot = "off", string url = "http://127.0.0.1:0")
     {
         string seed = Path.Combine(folder, "seed.json");
         await File.WriteAllTextAsync(seed, JsonSerializer.Serialize(new
@@ -53,7 +53,7 @@ internal sealed class StandIn : IAsyncDisposable
                 },
             },
         }));
-        var app = await GitLabServer.BuildAsync(["--urls", "http://127.0.0.1:0", "--seed", seed, "--data", Path.Combine(folder, "gitlab")]);
+        var app = await GitLabServer.BuildAsync(["--urls", url, "--seed", seed, "--data", Path.Combine(folder, "gitlab")]);
         await app.StartAsync();
         return new StandIn(app, app.Urls.First());
     }

@@ -106,31 +106,62 @@ internal sealed class CopilotSdkAgentSessionManager(
             };
         }
 
-        if (!string.IsNullOrWhiteSpace(mcpEndpoint))
+        // Until the session is tracked, a failed or cancelled start releases what it made from here
+        // on, since StopAsync cannot reach it.
+        CopilotSession? session = null;
+        IssueTranscriptWriter? transcript = null;
+        try
         {
-            await RegisterMcpServerAsync(client, mcpEndpoint, runId, cancellationToken);
-            // The server is named "helix" here and in the client-level registration above, so both
-            // refer to one entry. "*" exposes every tool the server offers.
-            sessionConfig.McpServers = new Dictionary<string, McpServerConfig>(StringComparer.Ordinal)
+            if (!string.IsNullOrWhiteSpace(mcpEndpoint))
             {
-                ["helix"] = new McpHttpServerConfig
+                await RegisterMcpServerAsync(client, mcpEndpoint, runId, cancellationToken);
+                // The server is named "helix" here and in the client-level registration above, so both
+                // refer to one entry. "*" exposes every tool the server offers.
+                sessionConfig.McpServers = new Dictionary<string, McpServerConfig>(StringComparer.Ordinal)
                 {
-                    Url = mcpEndpoint,
-                    Tools = new List<string> { "*" }
-                }
-            };
-        }
+                    ["helix"] = new McpHttpServerConfig
+                    {
+                        Url = mcpEndpoint,
+                        Tools = new List<string> { "*" }
+                    }
+                };
+            }
 
-        var session = await client.CreateSessionAsync(sessionConfig, cancellationToken);
-        var transcript = CreateTranscriptWriter(workItem, runId);
-        var subscriptions = AttachDiagnostics(session, runId, transcript);
-        // The random suffix keeps handles unique when one run starts several sessions. For
-        // example, run "r42" gives "r42-" followed by 32 hex digits, because the "N" format has no
-        // hyphens.
-        var handleId = $"{runId}-{Guid.NewGuid():N}";
-        _sessions[handleId] = new SessionState(client, session, subscriptions, transcript);
-        logger.LogInformation("Copilot SDK session started for run={RunId} handle={HandleId}", runId, handleId);
-        return new AgentSessionHandle(handleId);
+            session = await client.CreateSessionAsync(sessionConfig, cancellationToken);
+            transcript = CreateTranscriptWriter(workItem, runId);
+            var subscriptions = AttachDiagnostics(session, runId, transcript);
+            // The random suffix keeps handles unique when one run starts several sessions. For
+            // example, run "r42" gives "r42-" followed by 32 hex digits, because the "N" format has no
+            // hyphens.
+            var handleId = $"{runId}-{Guid.NewGuid():N}";
+            _sessions[handleId] = new SessionState(client, session, subscriptions, transcript);
+            logger.LogInformation("Copilot SDK session started for run={RunId} handle={HandleId}", runId, handleId);
+            return new AgentSessionHandle(handleId);
+        }
+        catch
+        {
+            transcript?.Dispose();
+            try
+            {
+                if (session is not null)
+                {
+                    await session.DisposeAsync();
+                }
+            }
+            finally
+            {
+                try
+                {
+                    await client.StopAsync();
+                }
+                finally
+                {
+                    await client.DisposeAsync();
+                }
+            }
+
+            throw;
+        }
     }
 
     /// <summary>

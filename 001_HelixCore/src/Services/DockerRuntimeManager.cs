@@ -422,7 +422,17 @@ internal sealed class DockerRuntimeManager : IDockerRuntimeManager
         var outputTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
         var errorTask = process.StandardError.ReadToEndAsync(cancellationToken);
 
-        await process.WaitForExitAsync(cancellationToken);
+        try
+        {
+            await process.WaitForExitAsync(cancellationToken);
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancelled command is killed with its children rather than left running.
+            process.Kill(entireProcessTree: true);
+            throw;
+        }
+
         var output = await outputTask;
         var error = await errorTask;
 

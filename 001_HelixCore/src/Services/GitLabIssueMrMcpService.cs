@@ -49,11 +49,13 @@ internal sealed class GitLabIssueMrMcpService : IGitLabIssueMrMcpService
     {
         var issue = await gitService.GetIssueAsync(request.ProjectId, request.IssueIid, cancellationToken);
         var mergeRequests = await gitService.GetMergeRequestsAsync(issue.ProjectId, cancellationToken);
-        // Picks the first opened merge request whose title contains "Issue #<iid>", ignoring case.
-        // MrUrl is null when none matches.
+        // Picks the first opened merge request whose title contains "Issue #<iid>" not followed by
+        // another digit, ignoring case, so issue 1 does not match "Issue #12". MrUrl is null when
+        // none matches.
         var linkedMr = mergeRequests.FirstOrDefault(mr =>
             string.Equals(mr.State, "opened", StringComparison.OrdinalIgnoreCase)
-            && (mr.Title?.Contains($"Issue #{request.IssueIid}", StringComparison.OrdinalIgnoreCase) ?? false));
+            && mr.Title is not null
+            && Regex.IsMatch(mr.Title, $@"Issue #{request.IssueIid}(?!\d)", RegexOptions.IgnoreCase));
 
         return new GitLabIssueContextResult(
             IssueTitle: issue.Title,

@@ -3,6 +3,7 @@ using Helix.Core.Types;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using NGitLab.Models;
+using System.Text.RegularExpressions;
 
 namespace Helix.Core.Services;
 
@@ -49,7 +50,16 @@ internal sealed partial class GitLabPollingWorker : BackgroundService
     {
         while (!stoppingToken.IsCancellationRequested)
         {
-            await PollAsync(stoppingToken);
+            try
+            {
+                await PollAsync(stoppingToken);
+            }
+            catch (Exception exception) when (!stoppingToken.IsCancellationRequested)
+            {
+                // A failed poll is logged and the next poll tries again after the interval.
+                LogPollingCycleFailed(exception);
+            }
+
             // Math.Max keeps a zero or negative PollInterval from busy-looping: it waits at least
             // one second. Cancellation throws out of the delay and ends the loop.
             await Task.Delay(TimeSpan.FromSeconds(Math.Max(1, _configService.Config.Orchestrator.PollInterval)), stoppingToken);
@@ -297,15 +307,15 @@ internal sealed partial class GitLabPollingWorker : BackgroundService
 
         long lastProcessedNoteId = await _readMessageStore.GetLastProcessedNoteIdAsync(
             item.Key, cancellationToken);
-        // This is a case-insensitive substring match, so "@bot" is also found inside "@bot2".
-        // Notes authored by the bot itself and system notes never count.
+        // This is a case-insensitive match of the whole username, so "@bot" is not found inside
+        // "@bot2" or "@bot.x". Notes authored by the bot itself and system notes never count.
         bool hasUnreadMention = notes.Any(note =>
             !note.System &&
             note.Author is not null &&
             note.Author.Id != currentUser.Id &&
             note.NoteId > lastProcessedNoteId &&
             note.Body is not null &&
-            note.Body.Contains(mention, StringComparison.OrdinalIgnoreCase));
+            Regex.IsMatch(note.Body, Regex.Escape(mention) + @"(?![\w-]|\.\w)", RegexOptions.IgnoreCase));
 
         if (hasUnreadMention)
         {
@@ -317,6 +327,9 @@ internal sealed partial class GitLabPollingWorker : BackgroundService
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Polling completed. queued={QueuedCount} active={ActiveCount}")]
     private partial void LogPollingCompletedQueuedQueuedcountActiveActivecount(int queuedCount, int activeCount);
+
+    [LoggerMessage(Level = LogLevel.Warning, Message = "Polling cycle failed")]
+    private partial void LogPollingCycleFailed(Exception exception);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Autopilot assigned {Count} issue(s) to Helix this cycle")]
     private partial void LogAutopilotAssignedIssues(int count);

@@ -30,10 +30,10 @@ internal sealed class GitLabRepositoryMcpService : IGitLabRepositoryMcpService
                 projectId, ".gitmodules", reference, cancellationToken);
             content = file.Content;
         }
-        catch (HttpRequestException)
+        catch (HttpRequestException exception) when (exception.StatusCode == System.Net.HttpStatusCode.NotFound)
         {
-            // Any HttpRequestException while reading .gitmodules makes the listing empty rather
-            // than failing, so a repository without the file reports no submodules.
+            // Only a missing .gitmodules makes the listing empty, so a repository without the file
+            // reports no submodules; any other failure is thrown to the caller.
             return [];
         }
 
@@ -264,7 +264,8 @@ internal sealed class GitLabRepositoryMcpService : IGitLabRepositoryMcpService
 
         string rawPath;
         if (trimmed.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
-            trimmed.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+            trimmed.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ||
+            trimmed.StartsWith("ssh://", StringComparison.OrdinalIgnoreCase))
         {
             rawPath = Uri.TryCreate(trimmed, UriKind.Absolute, out var uri) ? uri.AbsolutePath : trimmed;
         }

@@ -612,7 +612,16 @@ internal sealed class GitRemoteMcpService(
         // cannot stall before exit.
         var outputTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
         var errorTask = process.StandardError.ReadToEndAsync(cancellationToken);
-        await process.WaitForExitAsync(cancellationToken);
+        try
+        {
+            await process.WaitForExitAsync(cancellationToken);
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancelled command is killed with its children, so it holds no repository locks.
+            process.Kill(entireProcessTree: true);
+            throw;
+        }
 
         var output = await outputTask;
         var error = await errorTask;

@@ -89,7 +89,7 @@ internal static class GitSubmodules
             return [];
         }
 
-        (int exitCode, string output, _) = await RunAsync(repositoryRoot, ["config", "--file", ".gitmodules", "--get-regexp", "path"], cancellationToken);
+        (int exitCode, string output, _) = await RunAsync(repositoryRoot, ["config", "--file", ".gitmodules", "--get-regexp", @"^submodule\..*\.path$"], cancellationToken);
         if (exitCode != 0)
         {
             return [];
@@ -158,7 +158,17 @@ internal static class GitSubmodules
         // buffer while this waits for it to finish.
         Task<string> outputTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
         Task<string> errorTask = process.StandardError.ReadToEndAsync(cancellationToken);
-        await process.WaitForExitAsync(cancellationToken);
+        try
+        {
+            await process.WaitForExitAsync(cancellationToken);
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancelled command is killed with its children, so it holds no locks afterwards.
+            process.Kill(entireProcessTree: true);
+            throw;
+        }
+
         return (process.ExitCode, await outputTask, await errorTask);
     }
 }

@@ -196,7 +196,8 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
             // Any OperationCanceledException, TaskCanceledException included, ends here as
             // Cancelled before the HttpRequestException and general handlers are tried.
             shouldHaveWorkingLabel = false;
-            await TryAddCommentAsync($"Helix job cancelled. Run: {runId}.", cancellationToken);
+            // The job's token is already cancelled, so the notice is posted without it.
+            await TryAddCommentAsync($"Helix job cancelled. Run: {runId}.", CancellationToken.None);
             return new Helix.Core.Types.JobWorkerResult(Helix.Core.Types.JobWorkerTerminalState.Cancelled, null);
         }
         catch (HttpRequestException ex)

@@ -113,8 +113,15 @@ internal sealed class McpCsharpGenerationManager : IMcpGenerationManager
         // only one of two concurrent calls stops a given app.
         if (_servers.TryRemove(handle.ServerId, out WebApplication? app))
         {
-            await app.StopAsync(cancellationToken);
-            await app.DisposeAsync();
+            // The app is disposed even when stopping it throws, since nothing else holds it now.
+            try
+            {
+                await app.StopAsync(cancellationToken);
+            }
+            finally
+            {
+                await app.DisposeAsync();
+            }
         }
     }
 

@@ -11,6 +11,7 @@ internal sealed partial class RepoRuntimePool : IRepoRuntimePool
     private readonly IDockerRuntimeManager _dockerRuntimeManager;
     private readonly object _sync = new();
     private readonly Dictionary<long, RepoRuntimeEntry> _entries = [];
+    private readonly Dictionary<long, Task> _pendingEvictions = [];
     private readonly SemaphoreSlim _adoptGate = new(1, 1);
     private readonly int _maxCloned;
     private bool _adopted;
@@ -41,10 +42,15 @@ internal sealed partial class RepoRuntimePool : IRepoRuntimePool
 
         var projectId = workItem.ProjectId;
         RepoRuntimeEntry? evictee = null;
+        TaskCompletionSource? evicted = null;
+        Task? pendingEviction;
         var createdNew = false;
         RepoRuntimeEntry entry;
         lock (_sync)
         {
+            // A runtime for a project whose eviction is still running waits until its container
+            // is stopped and its clone removed.
+            _pendingEvictions.TryGetValue(projectId, out pendingEviction);
             if (_entries.TryGetValue(projectId, out var existing))
             {
                 existing.Active = true;
@@ -63,6 +69,8 @@ internal sealed partial class RepoRuntimePool : IRepoRuntimePool
                         // Removed under the lock so no other caller can pick or reuse it while it
                         // is stopped below.
                         _entries.Remove(evictee.ProjectId);
+                        evicted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                        _pendingEvictions[evictee.ProjectId] = evicted.Task;
                     }
                 }
 
@@ -82,7 +90,24 @@ internal sealed partial class RepoRuntimePool : IRepoRuntimePool
             {
                 // EvictAsync logs its own failures without rethrowing, so the new runtime still
                 // starts.
-                await EvictAsync(evictee, cancellationToken);
+                try
+                {
+                    await EvictAsync(evictee, cancellationToken);
+                }
+                finally
+                {
+                    lock (_sync)
+                    {
+                        _pendingEvictions.Remove(evictee.ProjectId);
+                    }
+
+                    evicted!.SetResult();
+                }
+            }
+
+            if (pendingEviction is not null)
+            {
+                await pendingEviction.WaitAsync(cancellationToken);
             }
 
             var handle = await _dockerRuntimeManager.StartAsync(workItem, runId, branchName, cancellationToken);

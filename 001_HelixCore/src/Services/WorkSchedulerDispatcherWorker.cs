@@ -186,7 +186,16 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
             // Delay doubles per attempt starting at the base: with a base of 5 s, attempts 1, 2
             // and 3 wait 5 s, 10 s and 20 s.
             var retryDelay = TimeSpan.FromSeconds(_baseRetryDelaySeconds * Math.Pow(2, retryAttempt - 1d));
-            await this.NotifyRetryScheduledAsync(workItem, retryAttempt, retryDelay, retryReason, cancellationToken);
+            try
+            {
+                await this.NotifyRetryScheduledAsync(workItem, retryAttempt, retryDelay, retryReason, cancellationToken);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                // A notice that cannot be posted does not drop the retry.
+                this.LogRetryNoticeFailed(workItem.Key, exception);
+            }
+
             await Task.Delay(retryDelay, cancellationToken);
             // The scheduler may refuse the item. That outcome is only logged.
             var accepted = await scheduler.EnqueueAsync(workItem, cancellationToken);
@@ -235,18 +244,27 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
 
         var message = $"Helix retries exhausted after {_maxRetryAttempts} attempts. " +
                       $"Reason: {retryReason}.";
-        await gitService.AddIssueCommentAsync(
-            workItem.ProjectId,
-            workItem.IssueIid,
-            message,
-            cancellationToken);
+        // A failure here is only logged: thrown, it would count as a new failure and start the
+        // retries of the exhausted item again.
+        try
+        {
+            await gitService.AddIssueCommentAsync(
+                workItem.ProjectId,
+                workItem.IssueIid,
+                message,
+                cancellationToken);
 
-        // The label flags the issue for human attention once automatic retries are used up.
-        await gitService.AddLabelAsync(
-            workItem.ProjectId,
-            workItem.IssueIid,
-            InteractionRequiredLabel,
-            cancellationToken);
+            // The label flags the issue for human attention once automatic retries are used up.
+            await gitService.AddLabelAsync(
+                workItem.ProjectId,
+                workItem.IssueIid,
+                InteractionRequiredLabel,
+                cancellationToken);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            this.LogRetryNoticeFailed(workItem.Key, exception);
+        }
 
         // Marks the existing notes as processed so the exhausted issue is not picked up again from
         // its old comments.
@@ -353,6 +371,9 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
         Level = LogLevel.Information,
         Message = "Retry scheduling for {WorkItemKey} attempt {Attempt} queued={Queued}")]
     private partial void LogRetryScheduledForWorkitemkeyAttemptQueued(string workItemKey, int attempt, bool queued);
+
+    [LoggerMessage(Level = LogLevel.Warning, Message = "Failed to post the retry notice for {WorkItemKey}")]
+    private partial void LogRetryNoticeFailed(string workItemKey, Exception exception);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Retry scheduling cancelled for {WorkItemKey}")]
     private partial void LogRetrySchedulingCancelledForWorkitemkey(string workItemKey);
