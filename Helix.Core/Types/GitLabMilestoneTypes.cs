@@ -15,3 +15,21 @@ public sealed record GitLabUpdateMilestoneRequest(
 public sealed record GitLabMilestoneResult(long Id, string Title, string State, string WebUrl);
 
 public sealed record GitLabSetIssueMilestoneRequest(long ProjectId, long IssueIid, long MilestoneId);
+
+public sealed record GitLabListMilestonesRequest(long ProjectId);
+
+public sealed record GitLabMilestoneSummary(
+	long Id,
+	string Title,
+	string State,
+	string? WebUrl);
+
+public sealed record GitLabListMilestonesResult(
+	IReadOnlyList<GitLabMilestoneSummary> Milestones);
+
+public sealed record GitLabCreateMilestoneRequest(
+	long ProjectId,
+	string Title,
+	string? Description,
+	string? DueDate,
+	string? StartDate);

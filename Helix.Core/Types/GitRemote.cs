@@ -26,3 +26,31 @@ public sealed record GitRemoteTargetDiffResult(
 
 /// <summary>Raw result payload of a successful <c>git push</c>.</summary>
 public sealed record GitRemotePushResult(string Remote, string Branch, string Output);
+
+/// <summary>
+/// Merge outcome (Clean, ConflictedFiles) and Pushed are separate fields, so a merge can be
+/// reported even when it was not pushed.
+/// </summary>
+public sealed record GitRemoteUpdateResult(
+    string TargetBranch,
+    bool Clean,
+    IReadOnlyList<string> ConflictedFiles,
+    string MergeCommitSha,
+    bool Pushed,
+    string Output);
+
+public sealed record GitRemoteCompleteMergeResult(
+    string MergeCommitSha,
+    bool Pushed,
+    string Output);
+
+public sealed record GitRemoteAbortMergeResult(
+    string Output);
+
+public sealed record GitRemoteAddSubmoduleRequest(
+    string Url,
+    string Path);
+
+public sealed record GitRemoteSubmoduleResult(
+    bool Success,
+    string Details);

@@ -9,3 +9,10 @@ public enum ReviewVerdict
     RequestChanges,
     Approve,
 }
+
+/// <summary>
+/// Pairs the last reviewed commit SHA with the review iteration count.
+/// </summary>
+public sealed record ReviewStateSnapshot(string LastReviewedSha, int Iterations);
+
+public sealed record ReviewOutcome(ReviewVerdict Verdict, string Summary);

@@ -27,22 +27,4 @@ namespace Helix.Core.Types
         string DiscussionId,
         bool IndividualNote,
         IReadOnlyList<MergeRequestReviewNote> Notes);
-
-    public sealed record GitLabListMilestonesRequest(long ProjectId);
-
-    public sealed record GitLabMilestoneSummary(
-        long Id,
-        string Title,
-        string State,
-        string? WebUrl);
-
-    public sealed record GitLabListMilestonesResult(
-        IReadOnlyList<GitLabMilestoneSummary> Milestones);
-
-    public sealed record GitLabCreateMilestoneRequest(
-        long ProjectId,
-        string Title,
-        string? Description,
-        string? DueDate,
-        string? StartDate);
 }

@@ -19,3 +19,12 @@ public sealed record GitLabCreateBlockerLinkRequest(
     long IssueIid,
     long BlockingProjectId,
     long BlockingIssueIid);
+
+/// <summary>
+/// Description and Labels have no defaults, so callers pass null explicitly. Null and an empty
+/// Labels list are distinct values, and record equality compares the list by reference, not by
+/// contents.
+/// </summary>
+public sealed record GitLabCreateDraftIssueRequest(long ProjectId, string Title, string? Description, IReadOnlyList<string>? Labels);
+
+public sealed record GitLabCreateDraftIssueResult(long IssueIid, string Title, string WebUrl);

@@ -16,6 +16,8 @@ public sealed record GitLabMergeRequestReviewThreadSummary(
     int? Line,
     IReadOnlyList<GitLabMergeRequestReviewNoteSummary> Notes);
 
+public sealed record GitLabListMergeRequestReviewThreadsRequest(long ProjectId, long MergeRequestIid);
+
 public sealed record GitLabListMergeRequestReviewThreadsResult(
     IReadOnlyList<GitLabMergeRequestReviewThreadSummary> Threads);
 

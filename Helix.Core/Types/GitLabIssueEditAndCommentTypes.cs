@@ -32,3 +32,9 @@ public sealed record GitLabIssueCommentEntry(
     string Author,
     DateTime CreatedAt,
     string Body);
+
+/// <summary>
+/// Record equality compares Comments by reference, so two results holding equal entries in
+/// different list instances are not equal.
+/// </summary>
+public sealed record GitLabReadIssueCommentsResult(IReadOnlyList<GitLabIssueCommentEntry> Comments);
