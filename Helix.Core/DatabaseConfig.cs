@@ -12,10 +12,9 @@ public record DatabaseConfig
 	}
 
 	/// <summary>
-	/// Keep this default in step with Config.DefaultDatabasePath, the fallback used when the path
-	/// is blank.
+	/// Defaults to Config.DefaultDatabasePath, the fallback also used when the path is blank.
 	/// </summary>
-	public DatabaseConfig(string Path = "/var/lib/helix/helix.db")
+	public DatabaseConfig(string Path = Config.DefaultDatabasePath)
 	{
 		this.Path = Path;
 	}

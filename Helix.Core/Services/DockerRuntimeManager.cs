@@ -257,7 +257,7 @@ internal sealed class DockerRuntimeManager : IDockerRuntimeManager
         // exact prefix below.
         var result = await RunProcessAsync(
             "docker",
-            new[] { "ps", "--filter", "name=helix-worker-repo-", "--format", "{{.Names}}" },
+            new[] { "ps", "--filter", $"name={RuntimePrefix}", "--format", "{{.Names}}" },
             cancellationToken);
 
         if (result.ExitCode != 0)

@@ -6,12 +6,11 @@ namespace Helix.Core.Services;
 
 /// <summary>
 /// Maps agent tool requests onto IGitService calls. Every outgoing comment, reply or thread body is
-/// tagged with AiNoteMarker so later reads can tell agent messages apart.
+/// tagged with HelixCommentMarkers.AgentAuthored so later reads can tell agent messages apart.
 /// </summary>
 internal sealed class GitLabIssueMrMcpService : IGitLabIssueMrMcpService
 {
     private static readonly TimeSpan RegexSearchTimeout = TimeSpan.FromSeconds(2);
-    private const string AiNoteMarker = "<!-- helix:agent-message -->";
     private const int DefaultSearchResults = 20;
     private const int MaxSearchResults = 50;
     private const int SnippetRadius = 160;
@@ -59,7 +58,7 @@ internal sealed class GitLabIssueMrMcpService : IGitLabIssueMrMcpService
 
         return new GitLabIssueContextResult(
             IssueTitle: issue.Title,
-            IssueState: issue.State?.ToString() ?? "unknown",
+            IssueState: issue.State ?? "unknown",
             Labels: issue.Labels?.ToList() ?? [],
             MergeRequestUrl: linkedMr?.WebUrl);
     }
@@ -71,9 +70,9 @@ internal sealed class GitLabIssueMrMcpService : IGitLabIssueMrMcpService
         // Appends the marker only when it is absent, so a message that already has it is not
         // marked twice. The marker is an HTML comment that Markdown does not render.
         // BuildCommentView relies on it to label agent messages.
-        string message = request.Message.Contains(AiNoteMarker, StringComparison.Ordinal)
+        string message = request.Message.Contains(HelixCommentMarkers.AgentAuthored, StringComparison.Ordinal)
             ? request.Message
-            : request.Message + $"\n\n{AiNoteMarker}";
+            : request.Message + $"\n\n{HelixCommentMarkers.AgentAuthored}";
 
         var result = await gitService.AddIssueCommentAsync(
             request.ProjectId,
@@ -88,9 +87,9 @@ internal sealed class GitLabIssueMrMcpService : IGitLabIssueMrMcpService
         GitLabReplyToCommentRequest request,
         CancellationToken cancellationToken = default)
     {
-        string message = request.Message.Contains(AiNoteMarker, StringComparison.Ordinal)
+        string message = request.Message.Contains(HelixCommentMarkers.AgentAuthored, StringComparison.Ordinal)
             ? request.Message
-            : request.Message + $"\n\n{AiNoteMarker}";
+            : request.Message + $"\n\n{HelixCommentMarkers.AgentAuthored}";
 
         var note = await gitService.ReplyToIssueCommentAsync(
             request.ProjectId,
@@ -140,7 +139,7 @@ internal sealed class GitLabIssueMrMcpService : IGitLabIssueMrMcpService
             // evaluations.
             cancellationToken.ThrowIfCancellationRequested();
 
-            System.Text.RegularExpressions.Match regexMatch;
+            Match regexMatch;
             try
             {
                 regexMatch = regex.Match(comment.Body);
@@ -237,10 +236,10 @@ internal sealed class GitLabIssueMrMcpService : IGitLabIssueMrMcpService
     {
         // The marker must be detected before it is stripped from the body below. Replies posted by
         // this service are shown as Helix-authored.
-        bool isAi = note.Body.Contains(AiNoteMarker, StringComparison.Ordinal);
+        bool isAi = note.Body.Contains(HelixCommentMarkers.AgentAuthored, StringComparison.Ordinal);
         string author = isAi ? $"Helix (@{note.Author.Username})" : $"@{note.Author.Username}";
         string body = note.Body
-            .Replace(AiNoteMarker, string.Empty, StringComparison.Ordinal)
+            .Replace(HelixCommentMarkers.AgentAuthored, string.Empty, StringComparison.Ordinal)
             .Trim();
 
         return new ConversationCommentView(note.NoteId, author, note.CreatedAt, body);
@@ -349,9 +348,9 @@ internal sealed class GitLabIssueMrMcpService : IGitLabIssueMrMcpService
 
     public async Task<GitLabReplyToMergeRequestThreadResult> ReplyToMergeRequestThreadAsync(GitLabReplyToMergeRequestThreadRequest request, CancellationToken cancellationToken = default)
     {
-        string message = request.Message.Contains(AiNoteMarker, StringComparison.Ordinal)
+        string message = request.Message.Contains(HelixCommentMarkers.AgentAuthored, StringComparison.Ordinal)
             ? request.Message
-            : request.Message + $"\n\n{AiNoteMarker}";
+            : request.Message + $"\n\n{HelixCommentMarkers.AgentAuthored}";
 
         var note = await gitService.ReplyToMergeRequestDiscussionAsync(request.ProjectId, request.MergeRequestIid, request.DiscussionId, message, cancellationToken);
         return new GitLabReplyToMergeRequestThreadResult(note);
@@ -362,9 +361,9 @@ internal sealed class GitLabIssueMrMcpService : IGitLabIssueMrMcpService
 
     public async Task<GitLabCreateMergeRequestThreadResult> CreateMergeRequestThreadAsync(GitLabCreateMergeRequestThreadRequest request, CancellationToken cancellationToken = default)
     {
-        string body = request.Body.Contains(AiNoteMarker, StringComparison.Ordinal)
+        string body = request.Body.Contains(HelixCommentMarkers.AgentAuthored, StringComparison.Ordinal)
             ? request.Body
-            : request.Body + $"\n\n{AiNoteMarker}";
+            : request.Body + $"\n\n{HelixCommentMarkers.AgentAuthored}";
 
         var thread = await gitService.CreateMergeRequestReviewThreadAsync(request.ProjectId, request.MergeRequestIid, body, cancellationToken);
         return new GitLabCreateMergeRequestThreadResult(thread);

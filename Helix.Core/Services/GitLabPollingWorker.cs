@@ -120,7 +120,7 @@ internal sealed partial class GitLabPollingWorker : BackgroundService
         // and not turned into chat items.
         await DiscoverChatMentionsAsync(assignedItems, cancellationToken);
 
-        LogPollingCompletedQueuedQueuedcountActiveActivecount(
+        LogPollingCompleted(
             _scheduler.GetQueuedCount(),
             _scheduler.GetActiveWorkerCount());
     }
@@ -255,7 +255,7 @@ internal sealed partial class GitLabPollingWorker : BackgroundService
     /// feedback.
     /// </summary>
     private static bool IsAgentAuthored(MergeRequestReviewNote note) =>
-        note.Body.Contains("<!-- helix:agent-message -->", StringComparison.Ordinal);
+        note.Body.Contains(HelixCommentMarkers.AgentAuthored, StringComparison.Ordinal);
 
     private async Task DiscoverChatMentionsAsync(
         IReadOnlyDictionary<string, WorkItem> assignedItems,
@@ -326,7 +326,7 @@ internal sealed partial class GitLabPollingWorker : BackgroundService
     }
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Polling completed. queued={QueuedCount} active={ActiveCount}")]
-    private partial void LogPollingCompletedQueuedQueuedcountActiveActivecount(int queuedCount, int activeCount);
+    private partial void LogPollingCompleted(int queuedCount, int activeCount);
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Polling cycle failed")]
     private partial void LogPollingCycleFailed(Exception exception);

@@ -15,7 +15,7 @@ namespace Helix.Core.Services;
 
 internal sealed class GitLabRepositoryRestApiAdapter : IGitLabRepositoryRestApiAdapter
 {
-    private const int TreePageSize = 100;
+    private const int MaxPageSize = 100;
 
     private readonly HttpClient _httpClient;
 
@@ -40,7 +40,7 @@ internal sealed class GitLabRepositoryRestApiAdapter : IGitLabRepositoryRestApiA
     {
         // Only one page of up to 100 branches is requested.
         var branches = await _httpClient.GetFromJsonAsync<List<BranchDto>>(
-            $"projects/{projectId}/repository/branches?per_page=100",
+            $"projects/{projectId}/repository/branches?per_page={MaxPageSize}",
             cancellationToken: cancellationToken);
         if (branches is null)
         {
@@ -67,7 +67,7 @@ internal sealed class GitLabRepositoryRestApiAdapter : IGitLabRepositoryRestApiA
         {
             // The query is rebuilt on every pass so the page number advances while ref and path
             // stay the same.
-            var query = new StringBuilder($"projects/{projectId}/repository/tree?per_page={TreePageSize}&page={page}&recursive={(recursive ? "true" : "false")}");
+            var query = new StringBuilder($"projects/{projectId}/repository/tree?per_page={MaxPageSize}&page={page}&recursive={(recursive ? "true" : "false")}");
             AppendQuery(query, "ref", reference);
             AppendQuery(query, "path", path);
 
@@ -85,10 +85,10 @@ internal sealed class GitLabRepositoryRestApiAdapter : IGitLabRepositoryRestApiA
                 item.Type ?? "blob",
                 item.Id)));
 
-            // A page shorter than TreePageSize is the last one. With 250 entries, pages 1 and 2
+            // A page shorter than MaxPageSize is the last one. With 250 entries, pages 1 and 2
             // are full and page 3 holds 50, so three requests. With exactly 200, page 3 comes back
             // empty and the check above ends the loop.
-            if (items.Count < TreePageSize)
+            if (items.Count < MaxPageSize)
             {
                 break;
             }
@@ -162,9 +162,9 @@ internal sealed class GitLabRepositoryRestApiAdapter : IGitLabRepositoryRestApiA
         int page,
         CancellationToken cancellationToken = default)
     {
-        // Page size is kept within 1..TreePageSize, so 0 becomes 1 and 500 becomes 100. Pages
+        // Page size is kept within 1..MaxPageSize, so 0 becomes 1 and 500 becomes 100. Pages
         // below 1 become 1.
-        var pageSize = Math.Clamp(perPage, 1, TreePageSize);
+        var pageSize = Math.Clamp(perPage, 1, MaxPageSize);
         var pageIndex = Math.Max(1, page);
         var route = new StringBuilder($"projects/{projectId}/repository/commits?per_page={pageSize}&page={pageIndex}");
         // The commits route filters by ref_name, not ref.
@@ -209,7 +209,7 @@ internal sealed class GitLabRepositoryRestApiAdapter : IGitLabRepositoryRestApiA
         CancellationToken cancellationToken = default)
     {
         // Only one page of up to 100 file diffs is requested.
-        var route = $"projects/{projectId}/repository/commits/{Uri.EscapeDataString(sha)}/diff?per_page=100";
+        var route = $"projects/{projectId}/repository/commits/{Uri.EscapeDataString(sha)}/diff?per_page={MaxPageSize}";
         var diffs = await _httpClient.GetFromJsonAsync<List<DiffDto>>(route, cancellationToken: cancellationToken);
         if (diffs is null)
         {
@@ -276,7 +276,7 @@ internal sealed class GitLabRepositoryRestApiAdapter : IGitLabRepositoryRestApiA
     {
         if (!string.IsNullOrWhiteSpace(reference))
         {
-            return reference!;
+            return reference;
         }
 
         // Only default_branch is read, so the project JSON is parsed as a document instead of into

@@ -97,7 +97,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
         // The "N" format gives 32 hex digits with no hyphens.
         var runId = Guid.NewGuid().ToString("N");
         var branchName = BuildBranchName();
-        LogStartingWorkItemWorkitemkeyTitleRunid(_workItem.Key, _workItem.Title, runId);
+        LogStartingWorkItem(_workItem.Key, _workItem.Title, runId);
 
         var hasWorkingLabel = false;
         // Passed to FinalizeLabelsAsync as restoreInteractionLabel. When true, Interaction
@@ -117,7 +117,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
             if (!IsIssueOpen(issue))
             {
                 var issueState = issue.State?.ToString() ?? "unknown";
-                LogSkippingWorkItemWorkitemkeyStateRunid(_workItem.Key, issueState, runId);
+                LogSkippingWorkItem(_workItem.Key, issueState, runId);
                 return new Helix.Core.Types.JobWorkerResult(Helix.Core.Types.JobWorkerTerminalState.Cancelled, $"Issue not open: {issueState}.");
             }
 
@@ -150,7 +150,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
                 targetBranch,
                 cancellationToken);
 
-            LogEnsuredMergeRequestWorkitemkeyMrurlRunid(_workItem.Key, mergeRequest.WebUrl ?? "<no-url>", runId);
+            LogEnsuredMergeRequest(_workItem.Key, mergeRequest.WebUrl ?? "<no-url>", runId);
 
             // PostSystemMessageAsync rethrows. A failed comment here ends the run through the
             // catch blocks below before the agent is prompted.
@@ -262,7 +262,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
                 _workItem, runId, runtimeHandle, systemPrompt: null, mcpHandle.Endpoint,
                 excludedBuiltInTools: null, cancellationToken);
 
-            LogWorkerRuntimeSetupCompletedForWorkitemkeyRunid(_workItem.Key, runId);
+            LogWorkerRuntimeSetupCompleted(_workItem.Key, runId);
 
             return new WorkerRuntimeScope(runtimeHandle, agentSessionHandle, mcpHandle, runId);
         }
@@ -307,7 +307,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
         await TryStopAgentSessionAsync(scope.AgentSessionHandle);
         await TryReleaseRuntimeAsync();
 
-        LogWorkerRuntimeDisposedForWorkitemkeyRunid(_workItem.Key, scope.RunId);
+        LogWorkerRuntimeDisposed(_workItem.Key, scope.RunId);
     }
 
     private async Task TryCleanupMcpAsync(McpGenerationHandle handle)
@@ -414,7 +414,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
         if (isAgent)
         {
             // Agent comments embed a marker for their own bookkeeping; strip it from the prompt.
-            body = body.Replace("<!-- helix:agent-message -->", string.Empty, StringComparison.Ordinal).Trim();
+            body = body.Replace(HelixCommentMarkers.AgentAuthored, string.Empty, StringComparison.Ordinal).Trim();
         }
         // Own notes are never marked [UNREAD]. The "u" format prints the time in universal
         // sortable form ending in Z.
@@ -597,7 +597,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
     {
         // Review notes are judged by the body marker, unlike issue comments, which are judged by
         // author id.
-        return note.Body.Contains("<!-- helix:agent-message -->", StringComparison.Ordinal);
+        return note.Body.Contains(HelixCommentMarkers.AgentAuthored, StringComparison.Ordinal);
     }
 
     private async Task TryAddCommentAsync(string message, CancellationToken cancellationToken)
@@ -706,19 +706,19 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
     }
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Starting work item {WorkItemKey} ({Title}) run={RunId}")]
-    private partial void LogStartingWorkItemWorkitemkeyTitleRunid(
+    private partial void LogStartingWorkItem(
         string workItemKey,
         string title,
         string runId);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Ensured merge request for {WorkItemKey}: {MergeRequestUrl} run={RunId}")]
-    private partial void LogEnsuredMergeRequestWorkitemkeyMrurlRunid(
+    private partial void LogEnsuredMergeRequest(
         string workItemKey,
         string mergeRequestUrl,
         string runId);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Skipping work item {WorkItemKey} because issue state is {State} run={RunId}")]
-    private partial void LogSkippingWorkItemWorkitemkeyStateRunid(
+    private partial void LogSkippingWorkItem(
         string workItemKey,
         string state,
         string runId);
@@ -733,11 +733,11 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
     private partial void LogFailedToFinalizeLabels(string workItemKey, Exception exception);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Worker runtime setup completed for {WorkItemKey} run={RunId}")]
-    private partial void LogWorkerRuntimeSetupCompletedForWorkitemkeyRunid(string workItemKey,
+    private partial void LogWorkerRuntimeSetupCompleted(string workItemKey,
         string runId);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Worker runtime disposed for {WorkItemKey} run={RunId}")]
-    private partial void LogWorkerRuntimeDisposedForWorkitemkeyRunid(string workItemKey,
+    private partial void LogWorkerRuntimeDisposed(string workItemKey,
         string runId);
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Failed to cleanup MCP artifacts for {WorkItemKey}")]

@@ -97,7 +97,7 @@ internal sealed partial class ReviewJobWorker(
         // Keys the stored review state across runs so the cycle count survives. Example: project
         // 42, merge request 7 gives "42:7".
         var mergeRequestKey = $"{workItem.ProjectId}:{workItem.MergeRequestIid}";
-        LogStartingReviewWorkitemkeyRunid(workItem.Key, runId);
+        LogStartingReview(workItem.Key, runId);
 
         try
         {
@@ -106,21 +106,21 @@ internal sealed partial class ReviewJobWorker(
             // teardown has nothing to undo.
             if (!IsMergeRequestOpen(mergeRequest))
             {
-                LogSkippingReviewWorkitemkeyReason(workItem.Key, "merge request state is " + mergeRequest.State);
+                LogSkippingReview(workItem.Key, "merge request state is " + mergeRequest.State);
                 return new JobWorkerResult(JobWorkerTerminalState.Cancelled, "Merge request not open.");
             }
 
             var projectConfig = await projectConfigProvider.GetAsync(workItem.ProjectId, cancellationToken);
             if (!projectConfig.EnablesAutomatedReview())
             {
-                LogSkippingReviewWorkitemkeyReason(workItem.Key, "project autopilot does not enable automated review");
+                LogSkippingReview(workItem.Key, "project autopilot does not enable automated review");
                 return new JobWorkerResult(JobWorkerTerminalState.Cancelled, "Project autopilot does not enable automated review.");
             }
 
             var currentUser = await gitService.GetCurrentUserAsync(cancellationToken);
             if (!IsReviewerEligible(mergeRequest, currentUser.Id))
             {
-                LogSkippingReviewWorkitemkeyReason(workItem.Key, "merge request has a non-Helix reviewer");
+                LogSkippingReview(workItem.Key, "merge request has a non-Helix reviewer");
                 return new JobWorkerResult(JobWorkerTerminalState.Cancelled, "Merge request reviewer is not Helix.");
             }
 
@@ -213,7 +213,7 @@ internal sealed partial class ReviewJobWorker(
         if (outcome is null)
         {
             await EscalateAsync(mergeRequestKey, mergeRequest, "The automated reviewer did not submit a verdict.", iterations, cancellationToken);
-            LogReviewInconclusiveWorkitemkey(workItem.Key);
+            LogReviewInconclusive(workItem.Key);
             return new JobWorkerResult(JobWorkerTerminalState.Completed, "Review inconclusive; escalated to a human.");
         }
 
@@ -237,7 +237,7 @@ internal sealed partial class ReviewJobWorker(
                     $"Automated review reached the configured limit of {maxIterations} review cycle(s) without a mergeable result. {outcome.Summary}",
                     nextIteration,
                     cancellationToken);
-                LogReviewCapReachedWorkitemkeyIterations(workItem.Key, nextIteration);
+                LogReviewCapReached(workItem.Key, nextIteration);
                 return new JobWorkerResult(JobWorkerTerminalState.Completed, "Review iteration cap reached; escalated to a human.");
             }
 
@@ -250,7 +250,7 @@ internal sealed partial class ReviewJobWorker(
                 cancellationToken);
             _reviewingApplied = false;
 
-            LogReviewRequestedChangesWorkitemkeyIterations(workItem.Key, nextIteration);
+            LogReviewRequestedChanges(workItem.Key, nextIteration);
             return new JobWorkerResult(JobWorkerTerminalState.Completed, "Changes requested.");
         }
 
@@ -263,7 +263,7 @@ internal sealed partial class ReviewJobWorker(
                 "Helix approved this merge request but could not record the approval automatically, so the merge is blocked. A human approval and merge are required. " + outcome.Summary,
                 iterations,
                 cancellationToken);
-            LogReviewApproveFailedWorkitemkey(workItem.Key);
+            LogReviewApproveFailed(workItem.Key);
             return new JobWorkerResult(JobWorkerTerminalState.Completed, "Approval could not be recorded; escalated to a human.");
         }
 
@@ -277,7 +277,7 @@ internal sealed partial class ReviewJobWorker(
                 ["Helix::Reviewing", "Helix::Ready for Merge"],
                 cancellationToken);
             _reviewingApplied = false;
-            LogReviewMergedWorkitemkey(workItem.Key);
+            LogReviewMerged(workItem.Key);
             return new JobWorkerResult(JobWorkerTerminalState.Completed, "Approved and merged.");
         }
 
@@ -299,7 +299,7 @@ internal sealed partial class ReviewJobWorker(
             mergeBlockReason +
             ". A human merge is required. " + outcome.Summary,
             cancellationToken);
-        LogReviewApprovedWaitingMergeWorkitemkey(workItem.Key);
+        LogReviewApprovedWaitingMerge(workItem.Key);
         return new JobWorkerResult(JobWorkerTerminalState.Completed, "Approved; awaiting human merge.");
     }
 
@@ -421,7 +421,7 @@ internal sealed partial class ReviewJobWorker(
 
             if (attempt < MergeAttempts - 1)
             {
-                LogMergeRetryWorkitemkeyAttempt(workItem.Key, attempt + 1);
+                LogMergeRetry(workItem.Key, attempt + 1);
                 await Task.Delay(MergeStatusPollDelay, cancellationToken);
             }
         }
@@ -651,7 +651,7 @@ internal sealed partial class ReviewJobWorker(
                 ["create", "edit"],
                 cancellationToken);
 
-            LogReviewRuntimeReadyWorkitemkeyRunid(workItem.Key, runId);
+            LogReviewRuntimeReady(workItem.Key, runId);
             return new WorkerRuntimeScope(runtimeHandle, agentSessionHandle, mcpHandle, runId);
         }
         catch
@@ -735,9 +735,9 @@ internal sealed partial class ReviewJobWorker(
         {
             // The marker is appended only once, so a message that already carries it is not marked
             // twice.
-            var body = message.Contains("<!-- helix:agent-message -->", StringComparison.Ordinal)
+            var body = message.Contains(HelixCommentMarkers.AgentAuthored, StringComparison.Ordinal)
                 ? message
-                : message + "\n\n<!-- helix:agent-message -->";
+                : message + $"\n\n{HelixCommentMarkers.AgentAuthored}";
             await gitService.CreateMergeRequestReviewThreadAsync(
                 workItem.ProjectId,
                 workItem.MergeRequestIid,
@@ -848,28 +848,28 @@ internal sealed partial class ReviewJobWorker(
     }
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Starting review {WorkItemKey} run={RunId}")]
-    private partial void LogStartingReviewWorkitemkeyRunid(string workItemKey, string runId);
+    private partial void LogStartingReview(string workItemKey, string runId);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Skipping review {WorkItemKey}: {Reason}")]
-    private partial void LogSkippingReviewWorkitemkeyReason(string workItemKey, string reason);
+    private partial void LogSkippingReview(string workItemKey, string reason);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Review runtime ready for {WorkItemKey} run={RunId}")]
-    private partial void LogReviewRuntimeReadyWorkitemkeyRunid(string workItemKey, string runId);
+    private partial void LogReviewRuntimeReady(string workItemKey, string runId);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Review requested changes for {WorkItemKey} (cycle {Iterations})")]
-    private partial void LogReviewRequestedChangesWorkitemkeyIterations(string workItemKey, int iterations);
+    private partial void LogReviewRequestedChanges(string workItemKey, int iterations);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Review approved and merged {WorkItemKey}")]
-    private partial void LogReviewMergedWorkitemkey(string workItemKey);
+    private partial void LogReviewMerged(string workItemKey);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Review approved {WorkItemKey}; awaiting human merge")]
-    private partial void LogReviewApprovedWaitingMergeWorkitemkey(string workItemKey);
+    private partial void LogReviewApprovedWaitingMerge(string workItemKey);
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Review reached the iteration cap for {WorkItemKey} (cycle {Iterations}); escalated to a human")]
-    private partial void LogReviewCapReachedWorkitemkeyIterations(string workItemKey, int iterations);
+    private partial void LogReviewCapReached(string workItemKey, int iterations);
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Review for {WorkItemKey} was inconclusive; escalated to a human")]
-    private partial void LogReviewInconclusiveWorkitemkey(string workItemKey);
+    private partial void LogReviewInconclusive(string workItemKey);
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Failed to read the definition issue for {WorkItemKey}")]
     private partial void LogFailedToReadDefinitionIssue(string workItemKey, Exception exception);
@@ -899,10 +899,10 @@ internal sealed partial class ReviewJobWorker(
     private partial void LogFailedToReadMergeStatus(string workItemKey, Exception exception);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Merge not yet accepted for {WorkItemKey}; retrying after settle (attempt {Attempt})")]
-    private partial void LogMergeRetryWorkitemkeyAttempt(string workItemKey, int attempt);
+    private partial void LogMergeRetry(string workItemKey, int attempt);
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Approval could not be recorded for {WorkItemKey}; escalated to a human")]
-    private partial void LogReviewApproveFailedWorkitemkey(string workItemKey);
+    private partial void LogReviewApproveFailed(string workItemKey);
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Failed to clean up review runtime for {WorkItemKey}")]
     private partial void LogReviewRuntimeCleanupFailed(string workItemKey, Exception exception);

@@ -108,7 +108,7 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
             // await using disposes the worker even when RunAsync throws.
             await using var worker = await workerFactory.CreateAsync(workItem, stoppingToken);
             var result = await worker.RunAsync(stoppingToken);
-            this.LogWorkItemWorkItemKeyFinishedWithStateState(workItem.Key, result.State);
+            this.LogWorkItemFinished(workItem.Key, result.State);
             if (result.State == JobWorkerTerminalState.FailedRetryable)
             {
                 // The counter is keyed by work item key and survives across runs of the same item.
@@ -131,7 +131,7 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
                 // Records the newest note as processed, so the comments already on the issue are
                 // treated as handled after a terminal failure.
                 await this.MarkOutstandingNotesProcessedAsync(workItem, stoppingToken);
-                this.LogWorkItemWorkitemkeyFailedTerminal(workItem.Key, result.Message ?? string.Empty);
+                this.LogWorkItemFailedTerminal(workItem.Key, result.Message ?? string.Empty);
             }
             else
             {
@@ -145,11 +145,11 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
         }
         catch (OperationCanceledException)
         {
-            this.LogWorkItemWorkItemKeyCancelled(workItem.Key);
+            this.LogWorkItemCancelled(workItem.Key);
         }
         catch (Exception exception)
         {
-            this.LogWorkItemWorkItemKeyFailed(workItem.Key, exception);
+            this.LogWorkItemFailed(workItem.Key, exception);
             // Exceptions other than cancellation share the retry counter with retryable worker
             // results.
             retryAttempt = _retryAttempts.AddOrUpdate(workItem.Key, 1, (_, current) => current + 1);
@@ -203,7 +203,7 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
         }
         catch (OperationCanceledException)
         {
-            this.LogRetrySchedulingCancelledForWorkitemkey(workItem.Key);
+            this.LogRetrySchedulingCancelled(workItem.Key);
         }
     }
 
@@ -238,7 +238,7 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
         // Reviews are only logged on exhaustion; they get no comment or label.
         if (workItem.Kind == WorkItemKind.Review)
         {
-            this.LogRetryExhaustedForWorkitemkey(workItem.Key);
+            this.LogRetryExhausted(workItem.Key);
             return;
         }
 
@@ -269,7 +269,7 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
         // Marks the existing notes as processed so the exhausted issue is not picked up again from
         // its old comments.
         await this.MarkOutstandingNotesProcessedAsync(workItem, cancellationToken);
-        this.LogRetryExhaustedForWorkitemkey(workItem.Key);
+        this.LogRetryExhausted(workItem.Key);
     }
 
     private async Task MarkOutstandingNotesProcessedAsync(WorkItem workItem, CancellationToken cancellationToken)
@@ -331,7 +331,7 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
     }
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Work item {WorkItemKey} finished with state {State}")]
-    private partial void LogWorkItemWorkItemKeyFinishedWithStateState(
+    private partial void LogWorkItemFinished(
         string workItemKey,
         JobWorkerTerminalState state);
 
@@ -341,13 +341,13 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
     private partial void LogWorkItemBlockedDeferred(string workItemKey);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Work item {WorkItemKey} cancelled")]
-    private partial void LogWorkItemWorkItemKeyCancelled(string workItemKey);
+    private partial void LogWorkItemCancelled(string workItemKey);
 
     [LoggerMessage(Level = LogLevel.Error, Message = "Work item {WorkItemKey} failed")]
-    private partial void LogWorkItemWorkItemKeyFailed(string workItemKey, Exception exception);
+    private partial void LogWorkItemFailed(string workItemKey, Exception exception);
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Work item {WorkItemKey} failed with terminal state: {Reason}")]
-    private partial void LogWorkItemWorkitemkeyFailedTerminal(string workItemKey, string reason);
+    private partial void LogWorkItemFailedTerminal(string workItemKey, string reason);
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Failed to mark outstanding notes processed for {WorkItemKey}")]
     private partial void LogFailedToMarkOutstandingNotes(string workItemKey, Exception exception);
@@ -376,10 +376,10 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
     private partial void LogRetryNoticeFailed(string workItemKey, Exception exception);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Retry scheduling cancelled for {WorkItemKey}")]
-    private partial void LogRetrySchedulingCancelledForWorkitemkey(string workItemKey);
+    private partial void LogRetrySchedulingCancelled(string workItemKey);
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Retry attempts exhausted for {WorkItemKey}")]
-    private partial void LogRetryExhaustedForWorkitemkey(string workItemKey);
+    private partial void LogRetryExhausted(string workItemKey);
 
     [LoggerMessage(
         Level = LogLevel.Error,
