@@ -32,13 +32,13 @@ internal sealed partial class HelixProjectConfigProvider : IHelixProjectConfigPr
             // step, or a null parse result, an HTTP failure and a parse error will yield different
             // defaults.
             return Tomlyn.TomlSerializer.Deserialize<HelixProjectConfig>(file.Content)
-                ?? new HelixProjectConfig(null, null, 5);
+                ?? new HelixProjectConfig();
         }
         catch (HttpRequestException)
         {
             // Any HTTP failure, a missing file included, falls back to defaults without a warning,
             // unlike the parse failures below.
-            return new HelixProjectConfig(null, null, 5);
+            return new HelixProjectConfig();
         }
         catch (OperationCanceledException)
         {
@@ -49,7 +49,7 @@ internal sealed partial class HelixProjectConfigProvider : IHelixProjectConfigPr
         catch (Exception exception)
         {
             LogInvalidProjectConfig(logger, projectId, exception);
-            return new HelixProjectConfig(null, null, 5);
+            return new HelixProjectConfig();
         }
     }
 

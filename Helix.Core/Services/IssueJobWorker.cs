@@ -10,15 +10,15 @@ namespace Helix.Core.Services;
 
 internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
 {
-    private Helix.Core.Types.WorkItem _workItem;
-    private Microsoft.Extensions.Logging.ILogger<IssueJobWorker> _logger;
-    private Helix.Core.Contracts.Services.IGitService _gitService;
-    private Helix.Core.Contracts.Services.IReadMessageStore _readMessageStore;
-    private Helix.Core.Contracts.Services.IRepoRuntimePool _repoRuntimePool;
-    private Helix.Core.Contracts.Services.IAgentSessionManager _agentSessionManager;
-    private Helix.Core.Contracts.Services.IMcpGenerationManager _mcpGenerationManager;
-    private Helix.Core.Contracts.Services.IHelixProjectConfigProvider _projectConfigProvider;
-    private Helix.Core.Contracts.Services.IConfigService _configService;
+    private WorkItem _workItem;
+    private ILogger<IssueJobWorker> _logger;
+    private IGitService _gitService;
+    private IReadMessageStore _readMessageStore;
+    private IRepoRuntimePool _repoRuntimePool;
+    private IAgentSessionManager _agentSessionManager;
+    private IMcpGenerationManager _mcpGenerationManager;
+    private IHelixProjectConfigProvider _projectConfigProvider;
+    private IConfigService _configService;
 
     private WorkerRuntimeScope? _runtimeScope;
 
@@ -70,15 +70,15 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
     ];
 
     public IssueJobWorker(
-        Helix.Core.Types.WorkItem workItem,
-        Microsoft.Extensions.Logging.ILogger<IssueJobWorker> logger,
-        Helix.Core.Contracts.Services.IGitService gitService,
-        Helix.Core.Contracts.Services.IReadMessageStore readMessageStore,
-        Helix.Core.Contracts.Services.IRepoRuntimePool repoRuntimePool,
-        Helix.Core.Contracts.Services.IAgentSessionManager agentSessionManager,
-        Helix.Core.Contracts.Services.IMcpGenerationManager mcpGenerationManager,
-        Helix.Core.Contracts.Services.IHelixProjectConfigProvider projectConfigProvider,
-        Helix.Core.Contracts.Services.IConfigService configService)
+        WorkItem workItem,
+        ILogger<IssueJobWorker> logger,
+        IGitService gitService,
+        IReadMessageStore readMessageStore,
+        IRepoRuntimePool repoRuntimePool,
+        IAgentSessionManager agentSessionManager,
+        IMcpGenerationManager mcpGenerationManager,
+        IHelixProjectConfigProvider projectConfigProvider,
+        IConfigService configService)
     {
         _workItem = workItem;
         _logger = logger;
@@ -91,7 +91,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
         _configService = configService;
     }
 
-    public async Task<Helix.Core.Types.JobWorkerResult> RunAsync(
+    public async Task<JobWorkerResult> RunAsync(
         CancellationToken cancellationToken)
     {
         // The "N" format gives 32 hex digits with no hyphens.
@@ -116,9 +116,9 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
             // they were.
             if (!IsIssueOpen(issue))
             {
-                var issueState = issue.State?.ToString() ?? "unknown";
+                var issueState = issue.State ?? "unknown";
                 LogSkippingWorkItem(_workItem.Key, issueState, runId);
-                return new Helix.Core.Types.JobWorkerResult(Helix.Core.Types.JobWorkerTerminalState.Cancelled, $"Issue not open: {issueState}.");
+                return new JobWorkerResult(JobWorkerTerminalState.Cancelled, $"Issue not open: {issueState}.");
             }
 
             await _gitService.UpdateLabelsAsync(
@@ -158,7 +158,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
                 $"Helix job started. Run: {runId}. Branch: {branchName}. Merge request: {mergeRequest.WebUrl ?? "created"}.",
                 cancellationToken);
 
-            ReadCommentsResult readResult = await ReactToReadableCommentsAsync(cancellationToken);
+            ReadCommentsResult readResult = await ReadIssueConversationAsync(cancellationToken);
             ReadReviewsResult reviewResult = await ReadMergeRequestReviewsAsync(
                 mergeRequest,
                 cancellationToken);
@@ -189,7 +189,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
                 $"Helix job completed. Run: {runId}. Merge request: {mergeRequest.WebUrl ?? "created"}.",
                 cancellationToken);
 
-            return new Helix.Core.Types.JobWorkerResult(Helix.Core.Types.JobWorkerTerminalState.Completed, null);
+            return new JobWorkerResult(JobWorkerTerminalState.Completed, null);
         }
         catch (OperationCanceledException)
         {
@@ -198,7 +198,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
             shouldHaveWorkingLabel = false;
             // The job's token is already cancelled, so the notice is posted without it.
             await TryAddCommentAsync($"Helix job cancelled. Run: {runId}.", CancellationToken.None);
-            return new Helix.Core.Types.JobWorkerResult(Helix.Core.Types.JobWorkerTerminalState.Cancelled, null);
+            return new JobWorkerResult(JobWorkerTerminalState.Cancelled, null);
         }
         catch (HttpRequestException ex)
         {
@@ -206,7 +206,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
             await TryAddCommentAsync(
                 $"Helix job encountered a retryable failure. Run: {runId}. Reason: {ex.Message}",
                 cancellationToken);
-            return new Helix.Core.Types.JobWorkerResult(Helix.Core.Types.JobWorkerTerminalState.FailedRetryable, ex.Message);
+            return new JobWorkerResult(JobWorkerTerminalState.FailedRetryable, ex.Message);
         }
         catch (Exception ex)
         {
@@ -215,7 +215,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
             await TryAddCommentAsync(
                 $"Helix job failed with a terminal error. Run: {runId}. Reason: {ex.Message}",
                 cancellationToken);
-            return new Helix.Core.Types.JobWorkerResult(Helix.Core.Types.JobWorkerTerminalState.FailedTerminal, ex.Message);
+            return new JobWorkerResult(JobWorkerTerminalState.FailedTerminal, ex.Message);
         }
         finally
         {
@@ -229,7 +229,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
 
     private static bool IsIssueOpen(NGitLab.Models.Issue issue)
     {
-        var state = issue.State?.ToString();
+        var state = issue.State;
         return string.Equals(state, "opened", StringComparison.OrdinalIgnoreCase)
                || string.Equals(state, "open", StringComparison.OrdinalIgnoreCase);
     }
@@ -347,7 +347,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
         }
     }
 
-    private Task<ReadCommentsResult> ReactToReadableCommentsAsync(CancellationToken cancellationToken) =>
+    private Task<ReadCommentsResult> ReadIssueConversationAsync(CancellationToken cancellationToken) =>
         ReadConversationAsync(_gitService, _readMessageStore, _workItem, cancellationToken);
 
     /// <summary>
@@ -515,7 +515,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
         // restoring Interaction Required.
         if (_runtimeScope is null)
         {
-            return new Helix.Core.Types.JobWorkerResult(Helix.Core.Types.JobWorkerTerminalState.FailedRetryable, "Agent runtime not initialized.");
+            return new JobWorkerResult(JobWorkerTerminalState.FailedRetryable, "Agent runtime not initialized.");
         }
 
         var context = ConversationContextBuilder.Build(transcript, 100000);
@@ -566,14 +566,14 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
         }
         catch (TimeoutException ex)
         {
-            return new Helix.Core.Types.JobWorkerResult(Helix.Core.Types.JobWorkerTerminalState.FailedRetryable, $"Agent prompt timed out: {ex.Message}");
+            return new JobWorkerResult(JobWorkerTerminalState.FailedRetryable, $"Agent prompt timed out: {ex.Message}");
         }
         catch (InvalidOperationException ex)
         {
-            return new Helix.Core.Types.JobWorkerResult(Helix.Core.Types.JobWorkerTerminalState.FailedRetryable, $"Agent session unavailable: {ex.Message}");
+            return new JobWorkerResult(JobWorkerTerminalState.FailedRetryable, $"Agent session unavailable: {ex.Message}");
         }
 
-        return new Helix.Core.Types.JobWorkerResult(Helix.Core.Types.JobWorkerTerminalState.Completed, null);
+        return new JobWorkerResult(JobWorkerTerminalState.Completed, null);
     }
 
     private static string Truncate(string value, int maxLength)
@@ -593,7 +593,7 @@ internal sealed partial class IssueJobWorker : IJobWorker, IAsyncDisposable
         McpGenerationHandle McpHandle,
         string RunId);
 
-    private static bool IsAgentAuthored(Helix.Core.Types.MergeRequestReviewNote note)
+    private static bool IsAgentAuthored(MergeRequestReviewNote note)
     {
         // Review notes are judged by the body marker, unlike issue comments, which are judged by
         // author id.
