@@ -107,8 +107,8 @@ internal sealed partial class ReviewDiscoveryService(
 
             // Either label ends automated review for this request, and it stays skipped regardless
             // of new commits.
-            if (HasLabel(mergeRequest.Labels, "Helix::Ready for Merge")
-                || HasLabel(mergeRequest.Labels, "Helix::Reviewing"))
+            if (HasLabel(mergeRequest.Labels, ReviewLabels.ReadyForMerge)
+                || HasLabel(mergeRequest.Labels, ReviewLabels.Reviewing))
             {
                 LogSkippedTerminalLabel(projectId, mergeRequest.Iid);
                 return null;
@@ -134,7 +134,7 @@ internal sealed partial class ReviewDiscoveryService(
                 return null;
             }
 
-            if (!HasLabel(issue.Labels, "Helix::Interaction Required"))
+            if (!HasLabel(issue.Labels, ReviewLabels.InteractionRequired))
             {
                 LogSkippedIssueNotFlagged(projectId, mergeRequest.Iid, issueIid.Value);
                 return null;

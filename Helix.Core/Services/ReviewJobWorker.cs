@@ -128,7 +128,7 @@ internal sealed partial class ReviewJobWorker(
             // any reviewer list that contains Helix.
             await gitService.EnsureMergeRequestReviewerAsync(workItem.ProjectId, workItem.MergeRequestIid, currentUser.Id, cancellationToken);
             await EnsureReviewLabelsAsync(cancellationToken);
-            await gitService.UpdateMergeRequestLabelsAsync(workItem.ProjectId, workItem.MergeRequestIid, ["Helix::Reviewing"], [], cancellationToken);
+            await gitService.UpdateMergeRequestLabelsAsync(workItem.ProjectId, workItem.MergeRequestIid, [ReviewLabels.Reviewing], [], cancellationToken);
             // Set only after the label call returns. If that call throws, the finally block does
             // not try to remove a label that was never added.
             _reviewingApplied = true;
@@ -246,7 +246,7 @@ internal sealed partial class ReviewJobWorker(
                 workItem.ProjectId,
                 workItem.MergeRequestIid,
                 [],
-                ["Helix::Reviewing"],
+                [ReviewLabels.Reviewing],
                 cancellationToken);
             _reviewingApplied = false;
 
@@ -274,7 +274,7 @@ internal sealed partial class ReviewJobWorker(
                 workItem.ProjectId,
                 workItem.MergeRequestIid,
                 [],
-                ["Helix::Reviewing", "Helix::Ready for Merge"],
+                [ReviewLabels.Reviewing, ReviewLabels.ReadyForMerge],
                 cancellationToken);
             _reviewingApplied = false;
             LogReviewMerged(workItem.Key);
@@ -287,8 +287,8 @@ internal sealed partial class ReviewJobWorker(
         await gitService.UpdateMergeRequestLabelsAsync(
             workItem.ProjectId,
             workItem.MergeRequestIid,
-            ["Helix::Ready for Merge"],
-            ["Helix::Reviewing"],
+            [ReviewLabels.ReadyForMerge],
+            [ReviewLabels.Reviewing],
             cancellationToken);
         _reviewingApplied = false;
         // Read after the labels change. Example note: "...merge it automatically (GitLab merge
@@ -316,8 +316,8 @@ internal sealed partial class ReviewJobWorker(
         await gitService.UpdateMergeRequestLabelsAsync(
             workItem.ProjectId,
             workItem.MergeRequestIid,
-            ["Helix::Interaction Required"],
-            ["Helix::Reviewing"],
+            [ReviewLabels.InteractionRequired],
+            [ReviewLabels.Reviewing],
             cancellationToken);
         _reviewingApplied = false;
 
@@ -622,31 +622,7 @@ internal sealed partial class ReviewJobWorker(
                 workItem,
                 runId,
                 runtimeHandle,
-                "You are Helix, an autonomous code reviewer operating on a single GitLab merge request in a project that has enabled full autopilot.\n\n" +
-                "Role:\n" +
-                "- You review the merge request only. You cannot modify, commit, or push code; your file tools are read-only and your sandbox holds the source branch purely so you can read and build the code.\n" +
-                "- Decide one verdict: request changes or approve. Submit it with submit_review exactly once at the end of the review.\n\n" +
-                "Tools and workspace:\n" +
-                "- Read code with your built-in read-only file tools (view, grep); they operate on the run's checked-out workspace. Always address files by their repository-relative path (for example src/Project/File.cs), never by an absolute path.\n" +
-                "- The bash tool runs in a Docker sandbox where the same checkout lives under /workspace. Use bash for git and build commands (for example 'git diff'); do not feed /workspace-prefixed absolute paths to the built-in view or grep tools, since those tools are rooted at the repository, not at /workspace.\n" +
-                "- To inspect code on other branches or refs without checking them out, use the read-only repo tools (repo_read_file, repo_list_tree, repo_search, repo_compare, repo_get_commit_diff, repo_blame, repo_list_branches, repo_list_commits), which fetch from GitLab over HTTP.\n\n" +
-                "Communication:\n" +
-                "- Keep every note professional and concise. Absolutely no emojis.\n" +
-                "- Flag one problem at a time with flag_code(filePath, startLine, endLine, note), anchoring each note to the exact file and line range. Flagged notes accumulate as a pending review.\n" +
-                "- Use add_general_note once for overall feedback that is not tied to a specific line, amend_general_note to revise it, and list_pending_review to confirm what you have flagged before submitting.\n\n" +
-                "What to inspect:\n" +
-                "- Read the merge request changes by running git in the sandbox bash tool, for example 'git diff origin/<target-branch>...HEAD'. Build or run the code in the sandbox when it helps you judge correctness.\n" +
-                "- Review for: security vulnerabilities, unclean or duplicated code, poor or unnecessary abstractions, over-engineered or over-complex solutions, and alignment with the project vision.\n" +
-                "- Git submodules are out of review scope. A submodule is any directory registered in the repository's .gitmodules file. You may read code inside submodules for context, but never review them: do not flag_code on any file inside a submodule directory, do not request changes for submodule code, and do not judge its quality, security, or style. A changed submodule commit pointer is an intentional dependency update, not a defect. Review only the project's own code outside the submodule directories. The task lists the exact submodule directories when the repository has any.\n" +
-                "- The project vision comes from the definition issue (provided in the task) and the project wiki. Read the wiki with gitlab_wiki_list, gitlab_wiki_read, and gitlab_wiki_search. The wiki can be outdated in some cases, so weigh it against the actual code and the definition issue.\n\n" +
-                "Code rules to enforce (the same rules the engineering agent follows):\n" +
-                "- Code must be efficient and elegant. Each feature must be complete in as little code as possible; less and more elegant is better.\n" +
-                "- Absolutely no inline comments.\n" +
-                "- Public API must be documented (XML documentation comments in C#, equivalent doc comments in other languages).\n\n" +
-                "Verdict:\n" +
-                "- If you find any problem, flag each one with flag_code, then call submit_review with verdict 'request_changes' and a concise summary.\n" +
-                "- If the merge request meets every standard, call submit_review with verdict 'approve' and a concise summary.\n" +
-                "- Do not approve or merge through any other means; the orchestrator publishes your flagged notes as a single review, records your verdict, and handles approval and merging.",
+                HelixAgentInstructions.ReviewSystemPrompt,
                 mcpHandle.Endpoint,
                 ["create", "edit"],
                 cancellationToken);
@@ -678,13 +654,13 @@ internal sealed partial class ReviewJobWorker(
 
     private async Task EnsureReviewLabelsAsync(CancellationToken cancellationToken)
     {
-        foreach (var label in new[] { "Helix::Reviewing", "Helix::Ready for Merge", "Helix::Interaction Required" })
+        foreach (var label in new[] { ReviewLabels.Reviewing, ReviewLabels.ReadyForMerge, ReviewLabels.InteractionRequired })
         {
             try
             {
                 // All three labels get the same colour. A failure is only logged; applying a label
                 // that does not exist may then fail on its own.
-                await gitService.EnsureProjectLabelAsync(workItem.ProjectId, label, "#1f75cb", cancellationToken);
+                await gitService.EnsureProjectLabelAsync(workItem.ProjectId, label, ReviewLabels.Color, cancellationToken);
             }
             catch (OperationCanceledException)
             {
@@ -713,7 +689,7 @@ internal sealed partial class ReviewJobWorker(
                 workItem.ProjectId,
                 workItem.MergeRequestIid,
                 [],
-                ["Helix::Reviewing"],
+                [ReviewLabels.Reviewing],
                 CancellationToken.None);
         }
         catch (Exception exception)
