@@ -167,7 +167,7 @@ internal sealed class McpCsharpGenerationManager : IMcpGenerationManager
             await app.StartAsync(cancellationToken);
 
             // If the lookup below fails, this default value is what the review service receives.
-            var diffRefs = default(MergeRequestDiffRefs);
+            MergeRequestDiffRefs? diffRefs = null;
             // A failed diff-ref lookup is only logged, so the review still runs. Per the log
             // message, code flags then become unanchored notes.
             try

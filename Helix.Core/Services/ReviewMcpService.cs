@@ -163,12 +163,12 @@ internal sealed class ReviewMcpService : IReviewMcpService
             }
         }
 
-        string anchoredNote = $"`{filePath}` line {lineLabel}: {note}";
+        string noteWithLocation = $"`{filePath}` line {lineLabel}: {note}";
         // This create has no catch, so its failures reach the caller.
         long unanchoredId = await gitService.CreateMergeRequestDraftNoteAsync(
             _projectId,
             _mergeRequestIid,
-            anchoredNote,
+            noteWithLocation,
             null,
             cancellationToken);
 

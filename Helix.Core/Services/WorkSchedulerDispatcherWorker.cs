@@ -199,7 +199,7 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
             await Task.Delay(retryDelay, cancellationToken);
             // The scheduler may refuse the item. That outcome is only logged.
             var accepted = await scheduler.EnqueueAsync(workItem, cancellationToken);
-            this.LogRetryScheduledForWorkitemkeyAttemptQueued(workItem.Key, retryAttempt, accepted);
+            this.LogRetryScheduled(workItem.Key, retryAttempt, accepted);
         }
         catch (OperationCanceledException)
         {
@@ -227,7 +227,7 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
             workItem.IssueIid,
             message,
             cancellationToken);
-        this.LogRetryNoticePostedForWorkitemkeyAttempt(workItem.Key, retryAttempt);
+        this.LogRetryNoticePosted(workItem.Key, retryAttempt);
     }
 
     private async Task NotifyRetryExhaustedAsync(
@@ -365,12 +365,12 @@ internal sealed partial class WorkSchedulerDispatcherWorker : BackgroundService
     [LoggerMessage(
         Level = LogLevel.Information,
         Message = "Retry notice posted for {WorkItemKey} attempt {Attempt}")]
-    private partial void LogRetryNoticePostedForWorkitemkeyAttempt(string workItemKey, int attempt);
+    private partial void LogRetryNoticePosted(string workItemKey, int attempt);
 
     [LoggerMessage(
         Level = LogLevel.Information,
         Message = "Retry scheduling for {WorkItemKey} attempt {Attempt} queued={Queued}")]
-    private partial void LogRetryScheduledForWorkitemkeyAttemptQueued(string workItemKey, int attempt, bool queued);
+    private partial void LogRetryScheduled(string workItemKey, int attempt, bool queued);
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Failed to post the retry notice for {WorkItemKey}")]
     private partial void LogRetryNoticeFailed(string workItemKey, Exception exception);
